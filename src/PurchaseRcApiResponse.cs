@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class PurchaseRcApiResponse
+{
+    public bool ok;
+    public string error;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public enum Team
+{
+    Red, Blue
+}
