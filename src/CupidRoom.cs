@@ -1,4 +1,3 @@
-using NetworkMessages;
 using UnityEngine;
 using System;
 

@@ -26,7 +26,7 @@ public class LoginManager : MonoBehaviour
     /// Every request URL is this base with an endpoint path appended, such as /auth/login or
     /// /table_settings.
     /// </summary>
-    public const string AuthBaseUrl = "https://api.game.example";
+    public static string AuthBaseUrl = "https://api.game.example";
 
     /// <summary>
     /// PlayerPrefs key that keeps the token between launches: read in Awake, written after a
