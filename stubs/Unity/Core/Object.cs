@@ -16,7 +16,7 @@ namespace UnityEngine
     {
         static int nextId;
         internal readonly int instanceId = ++nextId;
-        internal bool destroyed, destroyPending;
+        internal bool destroyed, dying;
         string objName = "";
         public virtual string name { get => objName; set => objName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
@@ -218,7 +218,7 @@ namespace UnityEngine
 
         // engine bookkeeping: awake = Awake sent; live = enabled and active (OnEnable sent)
         internal bool awake, live, started;
-        internal bool ShouldBeLive => !destroyed && !destroyPending && gameObjectField != null && gameObjectField.activeInHierarchy && !gameObjectField.IsPrefab && (!(this is Behaviour b) || b.enabledField);
+        internal bool ShouldBeLive => !destroyed && !dying && gameObjectField != null && !gameObjectField.dying && gameObjectField.activeInHierarchy && !gameObjectField.IsPrefab && (!(this is Behaviour b) || b.enabledField);
         internal virtual void OnLive(bool on) { }     // engine-side components (physics, audio) hook here
         internal virtual void AfterClone(Component source) { }
     }

@@ -14,26 +14,10 @@ namespace UnityEngine
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
 
-    public static class RectTransformUtility
-    {
-        // Screen-space overlay canvas: a UI element's world position is in screen pixels.
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        {
-            if (rect == null) return false;
-            var r = rect.rect;
-            var s = rect.lossyScale;
-            var local = (Vector2)(Quaternion.Inverse(rect.rotation) * ((Vector3)screenPoint - rect.position));
-            if (s.x != 0) local.x /= s.x;
-            if (s.y != 0) local.y /= s.y;
-            return r.Contains(local);
-        }
-    }
-
-    public class Material
+    public class Material : Object
     {
         readonly System.Collections.Generic.Dictionary<string, int> ints = new();
-        public string name;
-        public Material(Material source) { name = source?.name; if (source != null) foreach (var kv in source.ints) ints[kv.Key] = kv.Value; }
+        public Material(Material source) { if (source == null) return; name = source.name; foreach (var kv in source.ints) ints[kv.Key] = kv.Value; }
         public Material() { }
         public void SetInt(string property, int value) => ints[property] = value;
         public int GetInt(string property) => ints.TryGetValue(property, out var v) ? v : 0;
@@ -47,7 +31,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.UI
 {
-    public abstract class Graphic : MonoBehaviour, ICanvasRaycastFilter
+    public abstract class Graphic : MonoBehaviour
     {
         [SerializeField] Color m_Color = Color.white;
         public virtual Color color { get => m_Color; set => m_Color = value; }
@@ -77,14 +61,13 @@ namespace UnityEngine.UI
             }
             return true;
         }
-
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
     }
 
     public abstract class MaskableGraphic : Graphic { public bool maskable = true; }
 
-    public class Image : MaskableGraphic
+    public class Image : MaskableGraphic, ICanvasRaycastFilter
     {
+        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;  // no pixels to test against: the whole rect counts
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;

@@ -1,0 +1,172 @@
+// Stand-in for UnityEngine's PlayerPrefs and JsonUtility (Unity engine), written from the game's callers.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public static class PlayerPrefs
+    {
+        public static string FilePath { get; set; }   // stand-in-only: JSON file the prefs persist in; null = memory only
+        static Dictionary<string, object> data;
+        static string loadedFrom;
+        static Dictionary<string, object> Data
+        {
+            get
+            {
+                if (data != null && loadedFrom == FilePath) return data;
+                data = new Dictionary<string, object>(); loadedFrom = FilePath;
+                if (FilePath != null && File.Exists(FilePath))
+                {
+                    try
+                    {
+                        using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
+                        foreach (var p in doc.RootElement.EnumerateObject())
+                            data[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()
+                                : p.Value.TryGetInt32(out var i) && !p.Value.GetRawText().Contains('.') ? i : (object)p.Value.GetSingle();
+                    }
+                    catch (Exception e) { Debug.LogWarning("PlayerPrefs file unreadable: " + e.Message); }
+                }
+                return data;
+            }
+        }
+        internal static void ResetMemory() { data = null; loadedFrom = null; }
+        static T Get<T>(string key, T def) => Data.TryGetValue(key, out var v) && v is T t ? t : def;
+        public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
+        public static float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
+        public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
+        public static void SetInt(string key, int value) => Data[key] = value;
+        public static void SetFloat(string key, float value) => Data[key] = value;
+        public static void SetString(string key, string value) => Data[key] = value ?? "";
+        public static bool HasKey(string key) => Data.ContainsKey(key);
+        public static void DeleteKey(string key) => Data.Remove(key);
+        public static void DeleteAll() => Data.Clear();
+        public static void Save()
+        {
+            if (FilePath == null) return;
+            var dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
+            Directory.CreateDirectory(dir);
+            var tmp = FilePath + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(Data));
+            File.Move(tmp, FilePath, true);
+        }
+    }
+
+    public static class JsonUtility
+    {
+        static IEnumerable<FieldInfo> Fields(Type t) =>
+            (t.BaseType != null && t.BaseType != typeof(object) && t.BaseType != typeof(ValueType) ? Fields(t.BaseType) : Enumerable.Empty<FieldInfo>())
+            .Concat(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Where(f => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType)));
+        static bool Serializable(Type t)
+        {
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+            if (t.IsArray) return t.GetArrayRank() == 1 && !t.GetElementType().IsArray && Serializable(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+            if (t.IsGenericType || t.IsInterface || t.IsAbstract && !t.IsSealed) return false;
+            return t.IsDefined(typeof(SerializableAttribute), false) || t.Namespace == "UnityEngine" && t.IsValueType;
+        }
+
+        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj, bool prettyPrint)
+        {
+            if (obj == null) return "";
+            var o = new JsonWriterOptions { Indented = prettyPrint };
+            using var ms = new MemoryStream();
+            using (var w = new Utf8JsonWriter(ms, o)) WriteObj(w, obj);
+            return Encoding.UTF8.GetString(ms.ToArray());
+        }
+        static void WriteObj(Utf8JsonWriter w, object obj)
+        {
+            w.WriteStartObject();
+            foreach (var f in Fields(obj.GetType())) { w.WritePropertyName(f.Name); WriteVal(w, f.GetValue(obj), f.FieldType); }
+            w.WriteEndObject();
+        }
+        static void WriteVal(Utf8JsonWriter w, object v, Type t)
+        {
+            switch (v)
+            {
+                case string s: w.WriteStringValue(s); return;
+                case bool b: w.WriteBooleanValue(b); return;
+                case float f: w.WriteNumberValue(f); return;
+                case double d: w.WriteNumberValue(d); return;
+                case Enum e: w.WriteNumberValue(Convert.ToInt64(e)); return;
+                case Object uo: w.WriteStartObject(); w.WriteNumber("instanceID", uo ? uo.GetInstanceID() : 0); w.WriteEndObject(); return;
+            }
+            if (v == null)
+            {
+                if (t == typeof(string)) w.WriteStringValue("");
+                else if (t.IsArray || typeof(IList).IsAssignableFrom(t)) { w.WriteStartArray(); w.WriteEndArray(); }
+                else if (typeof(Object).IsAssignableFrom(t)) { w.WriteStartObject(); w.WriteNumber("instanceID", 0); w.WriteEndObject(); }
+                else { w.WriteStartObject(); foreach (var f in Fields(t)) { w.WritePropertyName(f.Name); WriteVal(w, Default(f.FieldType), f.FieldType); } w.WriteEndObject(); }
+                return;
+            }
+            if (v.GetType().IsPrimitive) { w.WriteRawValue(Convert.ToString(v, CultureInfo.InvariantCulture)); return; }
+            if (v is IList list) { var et = Elem(t); w.WriteStartArray(); foreach (var x in list) WriteVal(w, x, et); w.WriteEndArray(); return; }
+            WriteObj(w, v);
+        }
+        static Type Elem(Type t) => t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
+        static object Default(Type t) => t.IsValueType ? Activator.CreateInstance(t) : null;
+
+        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
+        public static object FromJson(string json, Type type)
+        {
+            if (string.IsNullOrEmpty(json)) return Default(type);
+            var obj = Activator.CreateInstance(type, true);
+            FromJsonOverwrite(json, obj, type);
+            return obj;
+        }
+        public static void FromJsonOverwrite(string json, object objectToOverwrite) => FromJsonOverwrite(json, objectToOverwrite, objectToOverwrite.GetType());
+        static void FromJsonOverwrite(string json, object obj, Type type)
+        {
+            JsonDocument doc;
+            try { doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true }); }
+            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
+            using (doc)
+            {
+                if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
+                Fill(doc.RootElement, obj, type);
+            }
+        }
+        static void Fill(JsonElement e, object obj, Type type)
+        {
+            foreach (var f in Fields(type))
+                if (e.TryGetProperty(f.Name, out var v)) { var cur = f.GetValue(obj); f.SetValue(obj, Read(v, f.FieldType, cur)); }
+        }
+        static object Read(JsonElement v, Type t, object current)
+        {
+            try
+            {
+                if (t == typeof(string)) return v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Null ? null : v.GetRawText();
+                if (t == typeof(bool)) return v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.Number && v.GetDouble() != 0;
+                if (t.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(t, v.GetString(), true) : Enum.ToObject(t, (long)v.GetDouble());
+                if (t.IsPrimitive)
+                {
+                    if (v.ValueKind == JsonValueKind.Null) return current;
+                    double d = v.ValueKind == JsonValueKind.String ? double.Parse(v.GetString(), CultureInfo.InvariantCulture) : v.GetDouble();
+                    if (t == typeof(float) || t == typeof(double)) return Convert.ChangeType(d, t, CultureInfo.InvariantCulture);
+                    return Convert.ChangeType(Math.Truncate(d), t, CultureInfo.InvariantCulture);
+                }
+                if (typeof(Object).IsAssignableFrom(t)) return current;
+                if (t.IsArray || typeof(IList).IsAssignableFrom(t))
+                {
+                    var et = Elem(t);
+                    var items = v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Select(x => Read(x, et, Default(et))).ToList() : new List<object>();
+                    if (t.IsArray) { var a = Array.CreateInstance(et, items.Count); for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i); return a; }
+                    var l = (IList)Activator.CreateInstance(t); foreach (var x in items) l.Add(x); return l;
+                }
+                if (v.ValueKind != JsonValueKind.Object) return current ?? Default(t) ?? Activator.CreateInstance(t, true);
+                var o = current ?? Activator.CreateInstance(t, true);
+                Fill(v, o, t);
+                return o;
+            }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidOperationException || ex is OverflowException) { throw new ArgumentException("JSON value does not fit field type " + t.Name, ex); }
+        }
+    }
+}
