@@ -108,7 +108,7 @@ namespace Mirror.SimpleWeb
                     if (p.closed) return;
                     var err = e is SocketException se && se.SocketErrorCode == SocketError.ConnectionRefused ? TransportError.Refused
                         : e is SocketException se2 && se2.SocketErrorCode == SocketError.HostNotFound ? TransportError.DnsResolve : TransportError.Unexpected;
-                    events.Enqueue(new Event { kind = Kind.Error, error = err, reason = $"Failed to connect to {host}:{prt}: {e.Message}" });
+                    events.Enqueue(new Event { kind = Kind.Error, conn = p.id, error = err, reason = $"Failed to connect to {host}:{prt}: {e.Message}" });
                     events.Enqueue(new Event { kind = Kind.Disconnected, conn = p.id });
                     return;
                 }

@@ -16,9 +16,6 @@ namespace UnityEngine
 {
     public static class DeviceConsole
     {
-        internal static int frame;           // frames begun so far
-        static bool inFrame;
-        internal static int EventFrame => inFrame ? frame : frame + 1;  // the frame an input change made now belongs to
         static readonly ConcurrentQueue<string> queue = new ConcurrentQueue<string>();
         static IEnumerator queued, direct;   // the multi-frame command in progress from stdin / from Execute
         static TextWriter output = Console.Out;
@@ -42,24 +39,18 @@ namespace UnityEngine
             var run = Run(line);
             if (!Advance(run)) return;
             direct = run;
-            while (direct == run && !Engine.IsQuitting) Engine.Step();
+            while (direct == run && !Engine.IsQuitting) { Engine.Step(); Thread.Sleep(15); }   // real-time frames at about 60 a second
         }
 
         static void Tick()
         {
-            frame++;
-            inFrame = true;
-            try
+            if (direct != null && !Advance(direct)) direct = null;
+            if (queued != null && !Advance(queued)) queued = null;
+            if (queued == null && queue.TryDequeue(out var line))
             {
-                if (direct != null && !Advance(direct)) direct = null;
-                if (queued != null && !Advance(queued)) queued = null;
-                if (queued == null && queue.TryDequeue(out var line))
-                {
-                    var run = Run(line);
-                    if (Advance(run)) queued = run;
-                }
+                var run = Run(line);
+                if (Advance(run)) queued = run;
             }
-            finally { inFrame = false; }
         }
 
         static bool Advance(IEnumerator run)
@@ -110,6 +101,7 @@ namespace UnityEngine
                         var cam = Camera.main;
                         if (cam == null) { Print("error: no main camera"); break; }
                         Vector2 a = cam.WorldToScreenPoint(new Vector3(n[0], n[1], 0)), b = cam.WorldToScreenPoint(new Vector3(n[2], n[3], 0));
+                        if (!Engine.InStep) yield return null;   // press at the start of a frame, as from stdin
                         Input.Press(a, true);
                         Send(EventTriggerType.PointerDown, a);
                         for (int i = 1; i <= DragFrames; i++)
@@ -205,7 +197,7 @@ namespace UnityEngine
                 }
                 for (int i = 0; i < t.childCount; i++) Visit(t.GetChild(i));
             }
-            foreach (var go in Engine.GameObjects.ToList())
+            foreach (var go in Engine.Findable())
                 if (go != null && go.transform.parent == null) Visit(go.transform);
             return sb.ToString();
         }

@@ -16,8 +16,8 @@ namespace UnityEngine
         internal static int releaseFrame = -1;
 
         internal static void SetAxis(string name, float value) => axes[name] = value;
-        internal static void Press(Vector2 at, bool down) { pointer = at; pressed = down; if (!down) releaseFrame = DeviceConsole.EventFrame; }
-        internal static bool ReleasedThisFrame => releaseFrame == DeviceConsole.frame;
+        internal static void Press(Vector2 at, bool down) { pointer = at; pressed = down; if (!down) releaseFrame = Time.frameCount + 1; }  // input changes between frames belong to the next frame
+        internal static bool ReleasedThisFrame => releaseFrame == Time.frameCount;
 
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out var v) ? v : 0f;
         public static int touchCount => 0;

@@ -1,7 +1,6 @@
-// Stand-in for Unity UI (UnityEngine.UI: Graphic, Image, Mask, Selectable, Button, Slider; CanvasGroup, Material), written from the game's callers. State only: nothing is drawn.
+// Stand-in for Unity UI (UnityEngine.UI: Graphic, Image, Mask, Selectable, Button, Slider; UnityEngine.CanvasGroup), written from the game's callers. State only: nothing is drawn.
 using System;
 using UnityEngine.Events;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -13,20 +12,6 @@ namespace UnityEngine
     }
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
-
-    public class Material : Object
-    {
-        readonly System.Collections.Generic.Dictionary<string, int> ints = new();
-        public Material(Material source) { if (source == null) return; name = source.name; foreach (var kv in source.ints) ints[kv.Key] = kv.Value; }
-        public Material() { }
-        public void SetInt(string property, int value) => ints[property] = value;
-        public int GetInt(string property) => ints.TryGetValue(property, out var v) ? v : 0;
-    }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 }
 
 namespace UnityEngine.UI
