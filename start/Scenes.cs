@@ -19,8 +19,9 @@ public static class Scenes
 
     public static void BuildIntro()
     {
-        var login = Make<LoginManager>("LoginManager");
-        Transform root = login.transform;
+        var login = new GameObject("LoginManager").AddComponent<LoginManager>();
+        Transform root = new GameObject("LoginCanvas").transform;
+        Fill(login, root);
         Transform loginPanel = Child(root, "LoginPanel").transform;
         Transform registerPanel = Child(root, "RegisterPanel").transform;
         Move(root, loginPanel, "usernameInputLogin", "passwordInputLogin", "btnLogin");
@@ -316,7 +317,7 @@ public static class Scenes
         {
             foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (!(field.IsPublic || field.IsDefined(typeof(SerializeField))) || field.IsDefined(typeof(HideInInspector)) || field.IsNotSerialized)
+                if (!(field.IsPublic || field.IsDefined(typeof(SerializeField))) || field.IsDefined(typeof(HideInInspector)) || field.IsDefined(typeof(NonSerializedAttribute)))
                     continue;
                 object value = field.GetValue(target);
                 if (value is UnityEngine.Object obj ? obj != null : value != null)

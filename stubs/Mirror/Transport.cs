@@ -51,7 +51,7 @@ namespace Mirror.SimpleWeb
 
         TcpListener listener;
         readonly ConcurrentDictionary<int, Peer> peers = new ConcurrentDictionary<int, Peer>();
-        int lastConnId;
+        int lastConnId, lastClientTag;
         Peer client;
 
         internal override bool ServerStart()
@@ -91,7 +91,7 @@ namespace Mirror.SimpleWeb
         internal override void ClientConnect(string address)
         {
             if (client != null) Close(client);
-            var p = client = new Peer { id = Interlocked.Increment(ref lastConnId) };
+            var p = client = new Peer { id = -Interlocked.Increment(ref lastClientTag) };
             string host = string.IsNullOrEmpty(address) || address == "localhost" ? "127.0.0.1" : address;
             ushort prt = port;
             new Thread(() =>

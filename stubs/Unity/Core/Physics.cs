@@ -209,7 +209,7 @@ namespace UnityEngine
 
         internal static void SetLive(Rigidbody2D rb, bool on)
         {
-            if (on) { if (!bodies.Contains(rb)) bodies.Add(rb); }
+            if (on) { if (!bodies.Contains(rb)) bodies.Add(rb); if (!W.IsLocked) EnsureBody(rb); }
             else
             {
                 bodies.Remove(rb);
@@ -277,7 +277,7 @@ namespace UnityEngine
             var b = rb.body;
             if (b == null || b.BodyType != BodyType.Dynamic || W.IsLocked) return;
             var fx = b.FixtureList.Where(f => !f.IsSensor).ToList();
-            float area = fx.Sum(f => ((Collider2D)f.Tag).Area(f.Body == b ? ((Collider2D)f.Tag).builtScale : Vector3.one));
+            float area = fx.Sum(f => ((Collider2D)f.Tag).Area(((Collider2D)f.Tag).builtScale));
             foreach (var f in b.FixtureList) f.Shape.Density = f.IsSensor || area <= 0 ? 0 : rb.mass / area;
             b.ResetMassData();
             if (fx.Count == 0 || area <= 0) b.Mass = rb.mass;
