@@ -135,10 +135,10 @@ public static class Scenes
         var effects = Make<TeamSpecificEffects>("TeamSpecificEffects");
         effects.flipY = new[] { field.transform };
 
-        var dev = Make<DevSettingsPanel>("DevSettingsPanel");
-        var option = Prefab("DevOptionItem").AddComponent<DevOptionItem>();
-        Fill(option, option.transform);
-        dev.devOptionItemPrefab = option;
+        var dev = new GameObject("DevSettingsPanel").AddComponent<DevSettingsPanel>();
+        dev.devOptionItemPrefab = Prefab("DevOptionItem").AddComponent<DevOptionItem>();
+        Fill(dev.devOptionItemPrefab, dev.devOptionItemPrefab.transform);
+        Fill(dev, dev.transform);
 
         BuildPitch();
     }

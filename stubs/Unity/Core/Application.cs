@@ -15,7 +15,7 @@ namespace UnityEngine
         static void Write(LogType type, string message, string stack)
         {
             string label = type switch { LogType.Log => "Log", LogType.Warning => "Warning", LogType.Error => "Error", LogType.Assert => "Assert", _ => "Exception" };
-            lock (gate) { Console.Out.WriteLine($"[{label}] {message}"); Console.Out.Flush(); }
+            lock (gate) { Console.Out.WriteLine(type == LogType.Exception ? $"[{label}] {message}\n{stack}" : $"[{label}] {message}"); Console.Out.Flush(); }
             Application.Raise(message, stack, type);
         }
         static string Stack() => new StackTrace(2, true).ToString();
@@ -46,7 +46,7 @@ namespace UnityEngine
         {
             logMessageReceivedThreaded?.Invoke(m, s, t);
             var h = logMessageReceived;
-            if (h == null) return;
+            if (h == null || Engine.MainThread != 0 && Environment.CurrentManagedThreadId != Engine.MainThread) return;
             foreach (LogCallback cb in h.GetInvocationList()) { try { cb(m, s, t); } catch (Exception e) { Console.Out.WriteLine("[Exception] in log handler: " + e.Message); } }
         }
         public static string version => "1.0";

@@ -17,6 +17,7 @@ namespace UnityEngine
         public static bool IsQuitting { get; private set; }
         static bool quitRequested, inStep;
         internal static bool InStep => inStep;
+        internal static int MainThread;
         internal static int hold;
         static readonly List<GameObject> objects = new();
         static readonly List<Component> comps = new();
@@ -113,7 +114,7 @@ namespace UnityEngine
             o.dying = true; o.destroyed = true;
         }
         static void Collect(GameObject g, List<GameObject> l) { l.Add(g); foreach (var c in g.transform.children) Collect(c.gameObject, l); }
-        static void ProcessDestroys()
+        internal static void ProcessDestroys()
         {
             for (int guard = 0; guard < 10; guard++)
             {
@@ -154,7 +155,7 @@ namespace UnityEngine
                 if (parent != null)
                 {
                     if (worldStays) { var wp = srcGo.transform.position; var wr = srcGo.transform.rotation; t.parentField = parent; parent.children.Add(t); t.position = wp; t.rotation = wr; }
-                    else { t.parentField = parent; parent.children.Add(t); t.LocalPos = srcGo.transform.LocalPos; }
+                    else { t.parentField = parent; parent.children.Add(t); }
                 }
                 if (at.HasValue) { t.position = at.Value.p; t.rotation = at.Value.r; }
             }
@@ -230,7 +231,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             if (IsQuitting || inStep) return;
-            inStep = true;
+            inStep = true; MainThread = Environment.CurrentManagedThreadId;
             try
             {
                 Raise(BetweenFrames);
@@ -399,7 +400,6 @@ namespace UnityEngine
             switch (wait)
             {
                 case WaitForSeconds _: return Time.time >= until;
-                case IEnumerator e: return !e.MoveNext();   // CustomYieldInstruction
                 case Coroutine c: return c.done;
                 case AsyncOperation a: return a.isDone;
                 default: return true;
@@ -418,7 +418,7 @@ namespace UnityEngine
                     catch (Exception e) { Debug.LogException(e); done = true; break; }
                     if (!more) { stack.Pop(); if (stack.Count == 0) done = true; continue; }
                     var cur = top.Current;
-                    if (cur is IEnumerator ie && !(cur is CustomYieldInstruction)) { stack.Push(ie); continue; }
+                    if (cur is IEnumerator ie) { stack.Push(ie); continue; }   // nested routines and custom yields run at once
                     wait = cur; yieldFrame = Time.frameCount;
                     if (cur is WaitForSeconds w) until = Time.time + w.seconds;
                     break;

@@ -27,7 +27,7 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) { bool an = Null(a), bn = Null(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !Null(o);
-        public override bool Equals(object o) => o is Object ob ? this == ob : o is null && destroyed;
+        public override bool Equals(object o) => ReferenceEquals(this, o) || o is null && destroyed;
         public override int GetHashCode() => instanceId;
         public override string ToString() => Null(this) ? "null" : $"{name} ({GetType().FullName})";
 
@@ -105,7 +105,7 @@ namespace UnityEngine
         public Scene scene => transform.root.gameObject.sceneField;
         internal void SetScene(Scene s) { sceneField = s; }
         public bool activeSelf => activeSelfField;
-        public bool activeInHierarchy => !destroyed && activeSelfField && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !destroyed && activeSelfField && (transform.parent is null ? !prefab : transform.parent.gameObject.activeInHierarchy);
         internal bool IsPrefab => transform.root.gameObject.prefab;
         public bool isStatic { get; set; }
 

@@ -26,10 +26,11 @@ namespace UnityEngine
                 {
                     try
                     {
+                        // {"key": {"int": 1}} / {"float": 1.5} / {"string": "x"}: the type survives the round trip
                         using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
                         foreach (var p in doc.RootElement.EnumerateObject())
-                            data[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()
-                                : p.Value.TryGetInt32(out var i) && !p.Value.GetRawText().Contains('.') ? i : (object)p.Value.GetSingle();
+                            foreach (var v in p.Value.EnumerateObject())
+                                data[p.Name] = v.Name == "int" ? v.Value.GetInt32() : v.Name == "float" ? v.Value.GetSingle() : (object)v.Value.GetString();
                     }
                     catch (Exception e) { Debug.LogWarning("PlayerPrefs file unreadable: " + e.Message); }
                 }
@@ -53,7 +54,7 @@ namespace UnityEngine
             var dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
             Directory.CreateDirectory(dir);
             var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(Data));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(Data.ToDictionary(kv => kv.Key, kv => new Dictionary<string, object> { [kv.Value is int ? "int" : kv.Value is float ? "float" : "string"] = kv.Value })));
             File.Move(tmp, FilePath, true);
         }
     }

@@ -105,6 +105,7 @@ namespace UnityEngine.SceneManagement
             finally { Engine.hold--; }
             foreach (var g in Engine.GameObjects.Where(g => !before.Contains(g)).ToArray())
                 foreach (var c in g.components.ToArray()) Engine.RefreshComponent(c);
+            Engine.ProcessDestroys();   // e.g. duplicates that destroyed themselves in Awake
             var h = sceneLoaded;
             if (h != null) foreach (Action<Scene, LoadSceneMode> cb in h.GetInvocationList()) { try { cb(active, LoadSceneMode.Single); } catch (Exception e) { Debug.LogException(e); } }
         }
