@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using UnityEngine;
 
 namespace Mirror
@@ -81,7 +82,7 @@ namespace Mirror
         {
             invokeTarget = b; invokeName = mi.Name;
             try { mi.Invoke(b, args); }
-            catch (TargetInvocationException e) when (e.InnerException != null) { throw e.InnerException; }
+            catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             finally { invokeTarget = null; }
         }
 

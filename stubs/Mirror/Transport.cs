@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Mirror
 {
-    public enum TransportError { DnsResolve, Refused, Timeout, InvalidReceive, InvalidSend, ConnectionClosed, Unexpected }
+    public enum TransportError { DnsResolve, Refused, InvalidReceive, Unexpected }
 
     public abstract class Transport : MonoBehaviour
     {
@@ -129,7 +129,7 @@ namespace Mirror.SimpleWeb
 
         void ReadLoop(Peer p, bool server)
         {
-                        var head = new byte[4];
+            var head = new byte[4];
             try
             {
                 while (true)
@@ -146,7 +146,7 @@ namespace Mirror.SimpleWeb
                     events.Enqueue(new Event { server = server, kind = Kind.Data, conn = p.id, data = data });
                 }
             }
-            catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException || e is EndOfStreamException) { }
+            catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException) { }
             catch (Exception e) { if (!p.closed) events.Enqueue(new Event { server = server, kind = Kind.Exception, conn = p.id, ex = e }); }
             if (p.closed) return;
             Close(p, false);

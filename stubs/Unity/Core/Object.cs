@@ -127,8 +127,7 @@ namespace UnityEngine
                 return transform;
             }
             foreach (var rc in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (GetComponent(rc.m_Type0) == null && !rc.m_Type0.IsAbstract) AddComponent(rc.m_Type0);
             if (type.IsAbstract) throw new ArgumentException("Cannot add abstract component " + type.Name);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectField = this;

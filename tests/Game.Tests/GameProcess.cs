@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>The web services stand-in in this process, on a free loopback port.</summary>
+sealed class TestBackend : IDisposable
+{
+    public static readonly string GameDll = Path.Combine(AppContext.BaseDirectory, "Game.dll");
+    public readonly WebApplication App;
+    public readonly string Url;
+    public readonly string Logs = Directory.CreateTempSubdirectory("rooms").FullName;
+
+    public TestBackend(int startingRc = 100, Action<IServiceCollection> services = null, params string[] extra)
+    {
+        int portMin = TestPorts.Free() % 20000 + 30000;
+        App = Backend.BackendApp.Build(new[]
+        {
+            "--urls", "http://127.0.0.1:0", "--secret", "test-secret", "--cupid-password", "cupid",
+            "--starting-rc", startingRc.ToString(), "--logs", Logs, "--game", $"dotnet \"{GameDll}\"",
+            "--port-min", portMin.ToString(), "--port-max", (portMin + 20).ToString(),
+        }.Concat(extra).ToArray(), services);
+        App.StartAsync().GetAwaiter().GetResult();
+        Url = App.Urls.First();
+    }
+
+    public string RoomLog(int port) => File.ReadAllText(Path.Combine(Logs, $"room-{port}.log"));
+
+    public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+}
+
+/// <summary>A game client (or a dedicated server) as a player runs it: a process driven through stdin.</summary>
+sealed class GameProcess : IDisposable
+{
+    readonly Process process;
+    readonly List<string> lines = new List<string>();
+    int read;
+
+    public GameProcess(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(TestBackend.GameDll);
+        foreach (string arg in args)
+            info.ArgumentList.Add(arg);
+        process = Process.Start(info);
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public static GameProcess Client(TestBackend backend, string prefs = null) =>
+        new GameProcess("--api", backend.Url, "--cupid", backend.Url, "--cupid-password", "cupid",
+            "--prefs", prefs ?? Path.Combine(Directory.CreateTempSubdirectory("prefs").FullName, "prefs.json"));
+
+    public void Send(params string[] commands)
+    {
+        foreach (string command in commands)
+            process.StandardInput.WriteLine(command);
+        process.StandardInput.Flush();
+    }
+
+    public bool HasExited => process.HasExited;
+
+    public string Output { get { lock (lines) return string.Join("\n", lines); } }
+
+    /// <summary>Waits for a line holding text after the lines already waited for, and returns it.</summary>
+    public string WaitFor(string text, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            lock (lines)
+            {
+                for (int i = read; i < lines.Count; i++)
+                {
+                    if (lines[i].Contains(text))
+                    {
+                        read = i + 1;
+                        return lines[i];
+                    }
+                }
+            }
+            Thread.Sleep(50);
+        }
+        Assert.Fail($"'{text}' did not come within {seconds} s. Output:\n{Output}");
+        return null;
+    }
+
+    /// <summary>Runs `until` in the game: an active text shows the given text.</summary>
+    public void Until(string text, int seconds = 30)
+    {
+        Send($"until {text} {seconds}");
+        Assert.Contains("found", WaitFor($"until: ", seconds + 10));
+    }
+
+    /// <summary>The screen's lines that hold the given text.</summary>
+    public string[] Screen(string filter)
+    {
+        Send("screen", "echo-end");
+        WaitFor("> echo-end");
+        lock (lines)
+        {
+            int end = lines.FindLastIndex(l => l == "> echo-end");
+            int start = lines.FindLastIndex(end, l => l == "> screen");
+            return lines.Skip(start + 1).Take(end - start - 1).Where(l => l.Contains(filter)).ToArray();
+        }
+    }
+
+    public void Register(string name)
+    {
+        Send("wait 1", "click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
+            "type passwordInputRegister password1", "click btnRegister");
+        Until("RC");
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            if (!process.HasExited)
+                process.Kill(true);
+        }
+        catch (InvalidOperationException)
+        {
+        }
+        process.Dispose();
+    }
+}
