@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop (frame loop, messages, destroy, instantiate, coroutines), written from the game's callers.
+// Stand-in for the Unity engine's player loop (frame loop, messages, destroy, instantiate, coroutines, Time), written from the game's callers.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,31 +11,31 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
+    // stand-in-only: the player loop. Single-threaded: everything runs inside Step on the thread that calls it.
     public static class Engine
     {
         public static event Action BetweenFrames, EarlyUpdate, AfterUpdate, LateFrame;
         public static bool IsQuitting { get; private set; }
         static bool quitRequested, inStep;
         internal static bool InStep => inStep;
-        internal static int MainThread;
-        internal static int hold;
+        internal static int MainThread, hold;   // hold > 0: a scene is being built, messages wait
         static readonly List<GameObject> objects = new();
         static readonly List<Component> comps = new();
         static readonly List<(Object obj, float at)> destroyQueue = new();
         static readonly Stopwatch clock = Stopwatch.StartNew();
         static double lastStep = -1;
-        internal static readonly List<Action> endOfFrame = new();
 
         public static IEnumerable<GameObject> GameObjects => objects.Where(g => !g.destroyed).ToArray();
         internal static IEnumerable<GameObject> Findable() => objects.Where(g => !g.destroyed && !g.IsPrefab).ToArray();
+        // A prefab survives scene loads, is hidden from Find*, gets no messages; its Instantiate copies come out active.
         public static void MarkPrefab(GameObject go) { go.prefab = true; Refresh(go); }
 
         internal static void Register(GameObject go) => objects.Add(go);
         internal static void Added(Component c) { comps.Add(c); RefreshComponent(c); }
 
-        // ---- messages ----
+        // ---- messages, found by reflection (private ones too); an exception is logged and the loop goes on ----
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
-        internal static MethodInfo FindMethod(Type type, string name, int args)
+        static MethodInfo FindMethod(Type type, string name)
         {
             if (methods.TryGetValue((type, name), out var m)) return m;
             const BindingFlags F = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -43,10 +43,9 @@ namespace UnityEngine
                 m = t.GetMethods(F).Where(x => x.Name == name && x.GetParameters().Length <= 1).OrderByDescending(x => x.GetParameters().Length).FirstOrDefault();
             return methods[(type, name)] = m;
         }
-        internal static bool Has(Component c, string name) => FindMethod(c.GetType(), name, 0) != null;
-        internal static void Send(Component c, string name, object[] args)
+        internal static void Send(Component c, string name, object[] args = null)
         {
-            var m = FindMethod(c.GetType(), name, 0);
+            var m = FindMethod(c.GetType(), name);
             if (m == null) return;
             try
             {
@@ -56,12 +55,11 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
         }
-        internal static void Send(Component c, string name) => Send(c, name, null);
 
-        // ---- activation: Awake, OnEnable, OnDisable ----
+        // ---- activation: Awake (first time active), OnEnable / OnDisable as the live state changes ----
         internal static void Refresh(GameObject go)
         {
-            if (hold > 0 || go == null) return;
+            if (hold > 0) return;
             foreach (var c in go.components.ToArray()) RefreshComponent(c);
             foreach (var ch in go.transform.children.ToArray()) Refresh(ch.gameObject);
         }
@@ -69,7 +67,7 @@ namespace UnityEngine
         {
             if (hold > 0 || c.destroyed) return;
             var go = c.gameObject;
-            if (c is MonoBehaviour && !c.awake && go.activeInHierarchy && !go.IsPrefab && !c.dying) { c.awake = true; Send(c, "Awake"); }
+            if (c is MonoBehaviour && !c.awake && !c.dying && go.activeInHierarchy) { c.awake = true; Send(c, "Awake"); }
             bool should = c.ShouldBeLive;
             if (should == c.live) return;
             c.live = should;
@@ -81,11 +79,10 @@ namespace UnityEngine
             }
         }
 
-        // ---- destroy ----
+        // ---- destroy: at the end of the frame ----
         internal static void ScheduleDestroy(Object o, float t)
         {
-            if (o.dying || destroyQueue.Any(d => ReferenceEquals(d.obj, o))) return;
-            destroyQueue.Add((o, Time.time + t));
+            if (!o.dying && !destroyQueue.Any(d => ReferenceEquals(d.obj, o))) destroyQueue.Add((o, Time.time + t));
         }
         internal static void DestroyNow(Object o)
         {
@@ -98,9 +95,8 @@ namespace UnityEngine
                 if (c.awake) Send(c, "OnDestroy");
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
-                return;
             }
-            if (o is GameObject go)
+            else if (o is GameObject go)
             {
                 var all = new List<GameObject>(); Collect(go, all);
                 foreach (var g in all) { g.dying = true; foreach (var k in g.components) k.dying = true; }
@@ -109,9 +105,8 @@ namespace UnityEngine
                 go.transform.parentField?.children.Remove(go.transform);
                 go.transform.parentField = null;
                 foreach (var g in all) { g.destroyed = true; foreach (var k in g.components) k.destroyed = true; }
-                return;
             }
-            o.dying = true; o.destroyed = true;
+            else o.destroyed = true;
         }
         static void Collect(GameObject g, List<GameObject> l) { l.Add(g); foreach (var c in g.transform.children) Collect(c.gameObject, l); }
         internal static void ProcessDestroys()
@@ -127,19 +122,11 @@ namespace UnityEngine
         }
         internal static void Purge() { objects.RemoveAll(g => g.destroyed); comps.RemoveAll(c => c.destroyed); }
 
-        // ---- instantiate ----
+        // ---- instantiate: deep copy of the hierarchy; fields copied shallowly, references into the copied hierarchy re-pointed ----
         internal static Object Clone(Object original, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? at)
         {
-            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is ScriptableObject so)
-            {
-                var copy = (ScriptableObject)Activator.CreateInstance(so.GetType(), true);
-                CopyFields(so, copy, typeof(ScriptableObject), new Dictionary<Object, Object>());
-                copy.name = so.name + "(Clone)";
-                return copy;
-            }
             var srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null) throw new ArgumentException("Cannot instantiate " + original.GetType());
+            if (srcGo == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
             hold++;
             GameObject root;
@@ -148,14 +135,14 @@ namespace UnityEngine
                 root = CloneTree(srcGo, map);
                 root.name = srcGo.name + "(Clone)";
                 if (srcGo.IsPrefab) root.activeSelfField = true;
-                root.SetScene(parent != null ? parent.gameObject.sceneField : SceneManager.sceneForNewObjects);
-                foreach (var kv in map) if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, kv.Value, typeof(Component), map);
+                root.sceneField = parent != null ? parent.gameObject.sceneField : SceneManager.sceneForNewObjects;
+                foreach (var kv in map) if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, kv.Value, map);
                 foreach (var kv in map) if (kv.Key is Component sc) ((Component)kv.Value).AfterClone(sc);
                 var t = root.transform;
                 if (parent != null)
                 {
-                    if (worldStays) { var wp = srcGo.transform.position; var wr = srcGo.transform.rotation; t.parentField = parent; parent.children.Add(t); t.position = wp; t.rotation = wr; }
-                    else { t.parentField = parent; parent.children.Add(t); }
+                    t.parentField = parent; parent.children.Add(t);
+                    if (worldStays) { t.position = srcGo.transform.position; t.rotation = srcGo.transform.rotation; }
                 }
                 if (at.HasValue) { t.position = at.Value.p; t.rotation = at.Value.r; }
             }
@@ -165,7 +152,7 @@ namespace UnityEngine
         }
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, src.transform is RectTransform, null) { tag = src.tag, layer = src.layer, activeSelfField = src.activeSelfField };
+            var go = new GameObject(src.name, src.transform is RectTransform) { tag = src.tag, layer = src.layer, activeSelfField = src.activeSelfField };
             map[src] = go; map[src.transform] = go.transform;
             var st = src.transform; var t = go.transform;
             t.localRot = st.localRot; t.localScl = st.localScl;
@@ -185,22 +172,18 @@ namespace UnityEngine
             return go;
         }
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new();
-        internal static FieldInfo[] Fields(Type type, Type stop)
+        static FieldInfo[] Fields(Type type)
         {
             if (fieldCache.TryGetValue(type, out var f)) return f;
             var l = new List<FieldInfo>();
-            for (var t = type; t != null && t != stop && t != typeof(Object); t = t.BaseType)
+            for (var t = type; t != typeof(Component) && t != typeof(Behaviour); t = t.BaseType)
                 l.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
             if (typeof(Behaviour).IsAssignableFrom(type)) l.Add(typeof(Behaviour).GetField(nameof(Behaviour.enabledField), BindingFlags.Instance | BindingFlags.NonPublic));
             return fieldCache[type] = l.ToArray();
         }
-        static void CopyFields(Object src, Object dst, Type stop, Dictionary<Object, Object> map)
+        static void CopyFields(Object src, Object dst, Dictionary<Object, Object> map)
         {
-            foreach (var f in Fields(src.GetType(), stop))
-            {
-                if (f.IsInitOnly && f.FieldType.IsValueType) continue;
-                f.SetValue(dst, Remap(f.GetValue(src), map));
-            }
+            foreach (var f in Fields(src.GetType())) if (!(f.IsInitOnly && f.FieldType.IsValueType)) f.SetValue(dst, Remap(f.GetValue(src), map));
         }
         static object Remap(object v, Dictionary<Object, Object> map)
         {
@@ -243,7 +226,7 @@ namespace UnityEngine
                     Time.fixedAccum -= Time.fixedDeltaTime;
                     Time.inFixed = true;
                     try { ForEach("FixedUpdate"); Physics2D.StepWorld(Time.fixedDeltaTime); }
-                    finally { Time.inFixed = false; Time.fixedTime += Time.fixedDeltaTime; }
+                    finally { Time.inFixed = false; }
                 }
                 Raise(EarlyUpdate);
                 RunStarts();
@@ -253,7 +236,6 @@ namespace UnityEngine
                 ForEach("LateUpdate");
                 Raise(LateFrame);
                 ProcessDestroys();
-                foreach (var a in endOfFrame.ToArray()) { endOfFrame.Remove(a); try { a(); } catch (Exception e) { Debug.LogException(e); } }
                 SceneManager.ProcessPending();
             }
             finally { inStep = false; }
@@ -261,8 +243,7 @@ namespace UnityEngine
         }
         static void Raise(Action ev)
         {
-            if (ev == null) return;
-            foreach (Action a in ev.GetInvocationList()) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
+            if (ev != null) foreach (Action a in ev.GetInvocationList()) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
         }
         static void RunStarts()
         {
@@ -275,20 +256,19 @@ namespace UnityEngine
         }
         static void ForEach(string message)
         {
-            foreach (var c in comps.ToArray())
-                if (c.live && c.started && c is MonoBehaviour && !c.destroyed) Send(c, message);
+            foreach (var c in comps.ToArray()) if (c.live && c.started && c is MonoBehaviour) Send(c, message);
         }
         public static void Run()
         {
-            const double frame = 1.0 / 60;
             while (!IsQuitting)
             {
                 double t0 = clock.Elapsed.TotalSeconds;
                 Step();
-                double rest = frame - (clock.Elapsed.TotalSeconds - t0);
+                double rest = 1.0 / 60 - (clock.Elapsed.TotalSeconds - t0);
                 if (rest > 0.001) Thread.Sleep(TimeSpan.FromSeconds(rest));
             }
         }
+        // Application.Quit: OnApplicationQuit to all, then everything is destroyed and Run returns (at the end of the frame when inside one).
         internal static void Quit() { quitRequested = true; if (!inStep) DoQuit(); }
         static void DoQuit()
         {
@@ -302,15 +282,13 @@ namespace UnityEngine
             hold = 0;
             foreach (var g in objects.ToArray()) if (!g.destroyed && g.transform.parentField == null) DestroyNow(g);
             objects.Clear(); comps.Clear(); destroyQueue.Clear(); Coroutine.all.Clear();
-            foreach (var s in ScriptableObject.all) s.destroyed = true;
-            ScriptableObject.all.Clear();
         }
+        // Tests: destroy everything (DontDestroyOnLoad and prefabs too), time back to 0, prefs dropped from memory; scene registrations stay.
         public static void Reset()
         {
             DestroyAll();
-            endOfFrame.Clear();
             IsQuitting = quitRequested = inStep = false;
-            lastStep = -1;
+            lastStep = -1; MainThread = Environment.CurrentManagedThreadId;
             Time.Reset();
             PlayerPrefs.ResetMemory();
             Physics2D.ResetWorld();
@@ -321,29 +299,23 @@ namespace UnityEngine
     public static class Time
     {
         internal static bool inFixed;
-        internal static float fixedAccum, dt, udt;
+        internal static float fixedAccum, dt;
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
+        public static float realtimeSinceStartup => unscaledTime;   // frames advance it by real elapsed time (Engine.Step())
         public static float deltaTime => inFixed ? fixedDeltaTime : dt;
-        public static float unscaledDeltaTime => udt;
-        public static float smoothDeltaTime => dt;
+        public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        internal static void Advance(float d) { frameCount++; udt = d; dt = d * timeScale; time += dt; unscaledTime += d; }
-        internal static void Reset() { time = unscaledTime = fixedTime = fixedAccum = dt = udt = levelLoadTime = 0; frameCount = 0; timeScale = 1; fixedDeltaTime = 0.02f; }
+        internal static void Advance(float d) { frameCount++; unscaledDeltaTime = d; dt = d * timeScale; time += dt; unscaledTime += d; }
+        internal static void Reset() { time = unscaledTime = fixedAccum = dt = unscaledDeltaTime = 0; frameCount = 0; timeScale = 1; fixedDeltaTime = 0.02f; }
     }
 
     // ---- coroutines and yield instructions ----
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    // Custom yields run like nested routines: checked at once, then once a frame.
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -351,13 +323,11 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        float until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting { get { if (until < 0) until = Time.unscaledTime + waitTime; if (Time.unscaledTime < until) return true; until = -1; return false; } }
-        public override void Reset() => until = -1;
+        readonly float wait; float until = -1;
+        public WaitForSecondsRealtime(float time) { wait = time; }
+        public override bool keepWaiting { get { if (until < 0) until = Time.unscaledTime + wait; if (Time.unscaledTime < until) return true; until = -1; return false; } }
     }
     public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
     public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
@@ -365,73 +335,55 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal volatile bool done;
-        internal float progressField;
         public virtual bool isDone => done;
-        public float progress => isDone ? 1f : progressField;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        Action<AsyncOperation> completedHandlers;
-        public event Action<AsyncOperation> completed { add { if (isDone) value(this); else completedHandlers += value; } remove => completedHandlers -= value; }
-        internal void Complete() { done = true; var h = completedHandlers; completedHandlers = null; h?.Invoke(this); }
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal static readonly List<Coroutine> all = new();
-        internal static Coroutine current;
-        internal MonoBehaviour owner;
-        internal IEnumerator root;
-        internal bool done;
-        internal string invokeName;
+        MonoBehaviour owner;
+        bool done;
         readonly Stack<IEnumerator> stack = new();
         object wait; float until; int yieldFrame;
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator e)
         {
-            var c = new Coroutine { owner = owner, root = e };
+            var c = new Coroutine { owner = owner };
             c.stack.Push(e); all.Add(c); c.Advance();
             return c;
         }
         internal void Stop() => done = true;
-        internal static void StopAll(MonoBehaviour owner) { foreach (var c in all) if (c.owner == (object)owner) c.done = true; }
-        bool Ready()
+        internal static void StopAll(MonoBehaviour owner) { foreach (var c in all) if (ReferenceEquals(c.owner, owner)) c.done = true; }
+        // Every wait lasts at least to the next frame.
+        bool Ready() => Time.frameCount > yieldFrame && wait switch
         {
-            if (Time.frameCount <= yieldFrame) return false;
-            switch (wait)
-            {
-                case WaitForSeconds _: return Time.time >= until;
-                case Coroutine c: return c.done;
-                case AsyncOperation a: return a.isDone;
-                default: return true;
-            }
-        }
+            WaitForSeconds => Time.time >= until,
+            Coroutine c => c.done,
+            AsyncOperation a => a.isDone,
+            _ => true,
+        };
         void Advance()
         {
-            var prev = current; current = this;
-            try
+            while (!done)
             {
-                while (!done)
-                {
-                    var top = stack.Peek();
-                    bool more;
-                    try { more = top.MoveNext(); }
-                    catch (Exception e) { Debug.LogException(e); done = true; break; }
-                    if (!more) { stack.Pop(); if (stack.Count == 0) done = true; continue; }
-                    var cur = top.Current;
-                    if (cur is IEnumerator ie) { stack.Push(ie); continue; }   // nested routines and custom yields run at once
-                    wait = cur; yieldFrame = Time.frameCount;
-                    if (cur is WaitForSeconds w) until = Time.time + w.seconds;
-                    break;
-                }
+                var top = stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); done = true; break; }
+                if (!more) { stack.Pop(); if (stack.Count == 0) done = true; continue; }
+                var cur = top.Current;
+                if (cur is IEnumerator ie) { stack.Push(ie); continue; }   // nested routines and custom yields run at once
+                wait = cur; yieldFrame = Time.frameCount;
+                if (cur is WaitForSeconds w) until = Time.time + w.seconds;
+                break;
             }
-            finally { current = prev; }
         }
         internal static void Tick()
         {
             foreach (var c in all.ToArray())
             {
                 if (c.done) continue;
-                if (c.owner is null || c.owner.destroyed) { c.done = true; continue; }
+                if (c.owner.destroyed) { c.done = true; continue; }
                 bool ready;
                 try { ready = c.Ready(); } catch (Exception e) { Debug.LogException(e); c.done = true; continue; }
                 if (ready) c.Advance();

@@ -51,7 +51,6 @@ namespace UnityEngine
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 left => new(-1, 0, 0);
         public static Vector3 right => new(1, 0, 0);
-        public static Vector3 forward => new(0, 0, 1);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -205,11 +204,7 @@ namespace UnityEngine
     public struct LayerMask
     {
         public int value;
-        // stand-in-only: layer names by index; the start names its own layers (8..31).
-        public static readonly string[] LayerNames = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null };
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
-        public static int NameToLayer(string name) => name == null ? -1 : Array.IndexOf(LayerNames, name);
-        public static int GetMask(params string[] names) { int m = 0; foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 }

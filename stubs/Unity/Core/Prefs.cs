@@ -26,11 +26,11 @@ namespace UnityEngine
                 {
                     try
                     {
-                        // {"key": {"int": 1}} / {"float": 1.5} / {"string": "x"}: the type survives the round trip
+                        // {"key": {"int": 1}} or {"key": {"string": "x"}}: the type survives the round trip
                         using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
                         foreach (var p in doc.RootElement.EnumerateObject())
                             foreach (var v in p.Value.EnumerateObject())
-                                data[p.Name] = v.Name == "int" ? v.Value.GetInt32() : v.Name == "float" ? v.Value.GetSingle() : (object)v.Value.GetString();
+                                data[p.Name] = v.Name == "int" ? v.Value.GetInt32() : (object)v.Value.GetString();
                     }
                     catch (Exception e) { Debug.LogWarning("PlayerPrefs file unreadable: " + e.Message); }
                 }
@@ -40,21 +40,18 @@ namespace UnityEngine
         internal static void ResetMemory() { data = null; loadedFrom = null; }
         static T Get<T>(string key, T def) => Data.TryGetValue(key, out var v) && v is T t ? t : def;
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static void SetInt(string key, int value) => Data[key] = value;
-        public static void SetFloat(string key, float value) => Data[key] = value;
         public static void SetString(string key, string value) => Data[key] = value ?? "";
         public static bool HasKey(string key) => Data.ContainsKey(key);
         public static void DeleteKey(string key) => Data.Remove(key);
-        public static void DeleteAll() => Data.Clear();
         public static void Save()
         {
             if (FilePath == null) return;
             var dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
             Directory.CreateDirectory(dir);
             var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(Data.ToDictionary(kv => kv.Key, kv => new Dictionary<string, object> { [kv.Value is int ? "int" : kv.Value is float ? "float" : "string"] = kv.Value })));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(Data.ToDictionary(kv => kv.Key, kv => new Dictionary<string, object> { [kv.Value is int ? "int" : "string"] = kv.Value })));
             File.Move(tmp, FilePath, true);
         }
     }
@@ -64,23 +61,21 @@ namespace UnityEngine
         static IEnumerable<FieldInfo> Fields(Type t) =>
             (t.BaseType != null && t.BaseType != typeof(object) && t.BaseType != typeof(ValueType) ? Fields(t.BaseType) : Enumerable.Empty<FieldInfo>())
             .Concat(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                .Where(f => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType)));
+                .Where(f => !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType)));
         static bool Serializable(Type t)
         {
-            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && !t.GetElementType().IsArray && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.IsGenericType || t.IsInterface || t.IsAbstract && !t.IsSealed) return false;
             return t.IsDefined(typeof(SerializableAttribute), false) || t.Namespace == "UnityEngine" && t.IsValueType;
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
-            var o = new JsonWriterOptions { Indented = prettyPrint };
             using var ms = new MemoryStream();
-            using (var w = new Utf8JsonWriter(ms, o)) WriteObj(w, obj);
+            using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping })) WriteObj(w, obj);
             return Encoding.UTF8.GetString(ms.ToArray());
         }
         static void WriteObj(Utf8JsonWriter w, object obj)
@@ -98,13 +93,11 @@ namespace UnityEngine
                 case float f: w.WriteNumberValue(f); return;
                 case double d: w.WriteNumberValue(d); return;
                 case Enum e: w.WriteNumberValue(Convert.ToInt64(e)); return;
-                case Object uo: w.WriteStartObject(); w.WriteNumber("instanceID", uo ? uo.GetInstanceID() : 0); w.WriteEndObject(); return;
             }
             if (v == null)
             {
                 if (t == typeof(string)) w.WriteStringValue("");
                 else if (t.IsArray || typeof(IList).IsAssignableFrom(t)) { w.WriteStartArray(); w.WriteEndArray(); }
-                else if (typeof(Object).IsAssignableFrom(t)) { w.WriteStartObject(); w.WriteNumber("instanceID", 0); w.WriteEndObject(); }
                 else { w.WriteStartObject(); foreach (var f in Fields(t)) { w.WritePropertyName(f.Name); WriteVal(w, Default(f.FieldType), f.FieldType); } w.WriteEndObject(); }
                 return;
             }
@@ -116,15 +109,14 @@ namespace UnityEngine
         static object Default(Type t) => t.IsValueType ? Activator.CreateInstance(t) : null;
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        static object FromJson(string json, Type type)
         {
             if (string.IsNullOrEmpty(json)) return Default(type);
             var obj = Activator.CreateInstance(type, true);
-            FromJsonOverwrite(json, obj, type);
+            Overwrite(json, obj, type);
             return obj;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => FromJsonOverwrite(json, objectToOverwrite, objectToOverwrite.GetType());
-        static void FromJsonOverwrite(string json, object obj, Type type)
+        static void Overwrite(string json, object obj, Type type)
         {
             JsonDocument doc;
             try { doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true }); }
@@ -146,15 +138,13 @@ namespace UnityEngine
             {
                 if (t == typeof(string)) return v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Null ? null : v.GetRawText();
                 if (t == typeof(bool)) return v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.Number && v.GetDouble() != 0;
-                if (t.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(t, v.GetString(), true) : Enum.ToObject(t, (long)v.GetDouble());
+                if (t.IsEnum) return Enum.ToObject(t, v.GetInt64());
                 if (t.IsPrimitive)
                 {
                     if (v.ValueKind == JsonValueKind.Null) return current;
-                    double d = v.ValueKind == JsonValueKind.String ? double.Parse(v.GetString(), CultureInfo.InvariantCulture) : v.GetDouble();
-                    if (t == typeof(float) || t == typeof(double)) return Convert.ChangeType(d, t, CultureInfo.InvariantCulture);
-                    return Convert.ChangeType(Math.Truncate(d), t, CultureInfo.InvariantCulture);
+                    if (t == typeof(float) || t == typeof(double)) return Convert.ChangeType(v.GetDouble(), t, CultureInfo.InvariantCulture);
+                    return Convert.ChangeType(v.TryGetInt64(out var n) ? n : (long)Math.Truncate(v.GetDouble()), t, CultureInfo.InvariantCulture);
                 }
-                if (typeof(Object).IsAssignableFrom(t)) return current;
                 if (t.IsArray || typeof(IList).IsAssignableFrom(t))
                 {
                     var et = Elem(t);
