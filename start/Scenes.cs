@@ -96,7 +96,8 @@ public static class Scenes
             screens[i].SetActive(false);
         }
 
-        Make<CupidLobby>("CupidLobby");
+        var lobby = Make<CupidLobby>("CupidLobby");
+        Btn(menu.gameModesScreen.transform, "btnCancelMatchmaking", "Cancel", lobby.Cancel);
     }
 
     // -------------------- Game --------------------
