@@ -1,2 +1,7 @@
-// Stand-in for the game's MATSCH web service and its Cupid matchmaker: the process entry point.
-Backend.BackendApp.Build(args).Run();
+// Stand-in for the game's web services (MATSCH API and Cupid matchmaker): the process entry point.
+namespace Backend;
+
+static class Program
+{
+    static void Main(string[] args) => BackendApp.Build(args).Run();
+}
