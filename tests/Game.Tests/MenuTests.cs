@@ -20,8 +20,7 @@ sealed class PaidBilling : IRcBilling
 /// <summary>The sign-in screen and the main menu, in this process, through the start's scenes and the web services stand-in.</summary>
 public class MenuTests : EngineTest
 {
-    // Program.RegisterScenes(false); the backend's own Program hides the game's by name here.
-    static MenuTests() => typeof(Scenes).Assembly.GetType("Program").GetMethod("RegisterScenes").Invoke(null, new object[] { false });
+    static MenuTests() => Program.RegisterScenes(false);
     readonly List<IDisposable> owned = new();
     string prefs = NewPrefs();
 
