@@ -234,7 +234,11 @@ public class ComponentTests : EngineTest
     [Fact]
     public void SceneManagerUIHelperLoadsARegisteredScene()
     {
-        if (!registered) SceneManager.RegisterScene("ComponentTestsScene", () => new GameObject("builtByScene"));
+        if (!registered)
+        {
+            Program.RegisterScenes(false);   // build index 0 stays Intro whichever test registers first
+            SceneManager.RegisterScene("ComponentTestsScene", () => new GameObject("builtByScene"));
+        }
         registered = true;
         var helper = Add<SceneManagerUIHelper>("helper");
         helper.LoadScene("ComponentTestsScene");

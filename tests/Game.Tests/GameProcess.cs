@@ -97,7 +97,7 @@ sealed class GameProcess : IDisposable
     public void Until(string text, int seconds = 30)
     {
         Send($"until {text} {seconds}");
-        Assert.Contains("found", WaitFor($"until: ", seconds + 10));
+        Assert.True(WaitFor($"until: ", seconds + 10).Contains("found"), $"'{text}' did not show. Output:\n{Output}");
     }
 
     /// <summary>The screen's lines that hold the given text.</summary>
@@ -113,9 +113,12 @@ sealed class GameProcess : IDisposable
         }
     }
 
+    /// <summary>Signs up once the sign-in screen's startup check has let its buttons go.</summary>
     public void Register(string name)
     {
-        Send("wait 1", "click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
+        for (int i = 0; i < 100 && !Screen("btnLogin: button").Any(l => l.EndsWith("button")); i++)
+            Send("wait 0.2");
+        Send("click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
             "type passwordInputRegister password1", "click btnRegister");
         Until("RC");
     }

@@ -32,15 +32,8 @@ public class RoomTests
         return row.GetType().GetField(field, all).GetValue(row);
     }
 
-    /// <summary>Registers once the sign-in screen's startup check has let its buttons go.</summary>
     static void Register(GameProcess p, string name)
     {
-        for (int i = 0; i < 100; i++)
-        {
-            p.Send("wait 0.2");
-            if (p.Screen("btnLogin: button").Any(l => l.EndsWith("button")))
-                break;
-        }
         p.Register(name);
         p.Until("25.0 RC");
     }
@@ -89,21 +82,19 @@ public class RoomTests
             Assert.Equal(80, (int)Call(backend, $"/players/{id}/rc")["rc"]);
     }
 
-    // The scenes hold no way for a player to cancel matchmaking (CupidLobby.Cancel is called only from
-    // the Game scene's leave button, where the lobby is gone), so the cancelling player uses the queue over HTTP.
     [Fact]
     public void PlayerWhoCancelsLeavesTheQueueAndIsNotMatched()
     {
         using var backend = new TestBackend();
+        using var carol = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
+        Register(carol, "carol");
         Register(bob, "bob");
-        string carol = SignUp(backend, "carol");
-        var waiting = Call(backend, "/queue", "{}", carol);
-        Assert.True((bool)waiting["ok"] && waiting["for_red"] == null);
-        Assert.True((bool)Call(backend, "/queue/cancel", "{}", carol)["removed"]);
+        carol.Send("click btnGameModes", "click btnPlay", "wait 1.5", "click btnCancelMatchmaking", "wait 0.5", "mark");
+        carol.WaitFor("> mark");
         bob.Send("click btnGameModes", "click btnPlay", "wait 3", "mark");
         bob.WaitFor("> mark");
-        Assert.DoesNotContain("found on port", bob.Output);
+        Assert.DoesNotContain("found on port", bob.Output + carol.Output);
         string match = Call(backend, "/queue", "{}", SignUp(backend, "dave")).ToJsonString();
         Assert.Contains("\"bob\"", match);
         Assert.DoesNotContain("carol", match);
