@@ -116,8 +116,12 @@ sealed class GameProcess : IDisposable
     /// <summary>Signs up once the sign-in screen's startup check has let its buttons go.</summary>
     public void Register(string name)
     {
-        for (int i = 0; i < 100 && !Screen("btnLogin: button").Any(l => l.EndsWith("button")); i++)
+        for (int i = 0; i < 100; i++)
+        {
             Send("wait 0.2");
+            if (Screen("btnLogin: button").Any(l => l.EndsWith("button")))
+                break;
+        }
         Send("click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
             "type passwordInputRegister password1", "click btnRegister");
         Until("RC");
