@@ -1,0 +1,201 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using Xunit;
+
+/// <summary>A match as two players play it: two clients, the web services and the room they start.</summary>
+public class MatchTests
+{
+    static readonly HttpClient Http = new HttpClient();
+    const string RedShot = "drag 0 -1.5 0 -4.5", BlueShot = "drag 0 1.5 0 4.5", BlueNudge = "drag 1.3 2.8 1.3 2.4";
+
+    static JsonNode Get(TestBackend backend, string path, string token = null)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Get, backend.Url + path);
+        if (token != null) req.Headers.Authorization = new("Bearer", token);
+        return JsonNode.Parse(Http.Send(req).Content.ReadAsStringAsync().Result);
+    }
+
+    static int Rc(TestBackend backend, int id) => (int)Get(backend, $"/players/{id}/rc")["rc"];
+
+    static JsonNode User(TestBackend backend, string name)
+    {
+        var body = new StringContent($"{{\"username\":\"{name}\",\"password\":\"password1\"}}", Encoding.UTF8, "application/json");
+        string token = (string)JsonNode.Parse(Http.PostAsync(backend.Url + "/auth/login", body).Result.Content.ReadAsStringAsync().Result)["token"];
+        return Get(backend, "/auth/user", token)["user"];
+    }
+
+    static string Line(GameProcess p, string filter) => string.Join("\n", p.Screen(filter));
+
+    static int PortOf(string line) => int.Parse(line.Split(':', ' ').Last(s => s.Length > 0 && char.IsDigit(s[0])));
+
+    /// <summary>Alice (id 1) presses Play first and is Red, then Bob (id 2, Blue); answers the room's port once the match started.</summary>
+    static int Start(GameProcess alice, GameProcess bob)
+    {
+        alice.Register("alice");
+        bob.Register("bob");
+        alice.Send("click btnGameModes", "click btnPlay", "wait 1.5", "mark");
+        alice.WaitFor("> mark");
+        bob.Send("click btnGameModes", "click btnPlay");
+        string found = alice.WaitFor("found on port");
+        Assert.EndsWith(" as Red", found);
+        Assert.EndsWith($"on port {PortOf(found)} as Blue", bob.WaitFor("found on port"));
+        return PortOf(found);
+    }
+
+    /// <summary>Waits until both clients show that it is the mover's turn.</summary>
+    static void Turn(GameProcess mover, GameProcess other)
+    {
+        mover.Until("Your Turn");
+        other.Until("Opponent's Turn");
+    }
+
+    static void Shoot(GameProcess mover, GameProcess other, string drag)
+    {
+        Turn(mover, other);
+        mover.Send(drag);
+    }
+
+    /// <summary>Red scores three straight shots while Blue nudges a side puck; the game-over canvas shows on both.</summary>
+    static int PlayToGameOver(GameProcess alice, GameProcess bob)
+    {
+        int port = Start(alice, bob);
+        for (int goal = 1; goal <= 3; goal++)
+        {
+            Shoot(alice, bob, RedShot);
+            if (goal < 3) Shoot(bob, alice, BlueNudge);
+        }
+        alice.Until("Returning to menu in 1");
+        bob.Until("Returning to menu in 1");
+        return port;
+    }
+
+    [Fact]
+    public void GoalScoresResetsTheBallAndPucksAndGivesTheTurnToTheConceder()
+    {
+        using var backend = new TestBackend();
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        int port = Start(alice, bob);
+        Shoot(alice, bob, RedShot);
+        Turn(bob, alice);
+        string log = backend.RoomLog(port);
+        Assert.Contains("GOAL! Red", log);
+        Assert.Contains("Goal for Red: 1-0", log);
+        Assert.Contains("Puck goal\n[Log] BluePuck0", log.Replace("\r", ""));
+        Assert.Contains("Resetting puck", log);
+        // Blue's own straight shot scores only from the ball and its puck put back on their spots.
+        bob.Send(BlueShot);
+        Turn(alice, bob);
+        Assert.Contains("Goal for Blue: 1-1", backend.RoomLog(port));
+    }
+
+    [Fact]
+    public void UnplayedTurnPassesWhenItsTimerRunsOutAndTheTimerShowsOnBoth()
+    {
+        using var backend = new TestBackend();
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        int port = Start(alice, bob);
+        foreach (var p in new[] { alice, bob })
+            p.Send("until :10 30");
+        foreach (var p in new[] { alice, bob })
+        {
+            Assert.Contains("found", p.WaitFor("until: "));
+            Assert.Matches("redTurnTimer: text \":([89]|1[01])\"", Line(p, "TurnTimer:"));
+            Assert.Contains("blueTurnTimer: text \"\"", Line(p, "TurnTimer:"));
+        }
+        bob.Until("Your Turn", 20);
+        alice.Until("Opponent's Turn");
+        Assert.Contains("Turn timer ran out for Red", backend.RoomLog(port));
+        foreach (var p in new[] { alice, bob })
+        {
+            Assert.Matches("blueTurnTimer: text \":1[0-5]\"", Line(p, "TurnTimer:"));
+            Assert.Contains("redTurnTimer: text \"\"", Line(p, "TurnTimer:"));
+        }
+    }
+
+    [Fact]
+    public void ThirdGoalEndsTheGamePaysTheWinnerAndShowsGameOverOnBoth()
+    {
+        using var backend = new TestBackend();
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        int port = PlayToGameOver(alice, bob);
+        string log = backend.RoomLog(port);
+        Assert.Contains("Goal for Red: 3-0", log);
+        Assert.Contains("Game over, Red wins 3-0 (user 1)", log);
+        Assert.Equal((116, 100), ((int)User(backend, "alice")["rc"], (int)User(backend, "alice")["cc"]));
+        Assert.Equal((80, 100), ((int)User(backend, "bob")["rc"], (int)User(backend, "bob")["cc"]));
+        foreach (var (p, me, other, prize) in new[] { (alice, "alice", "bob", "+9.0 RC"), (bob, "bob", "alice", "+0.0 RC") })
+        {
+            string over = Line(p, "GameOverCanvas");
+            Assert.Contains("GameOverCanvas: alpha 1", over);
+            Assert.Contains($"p1_name: text \"{me}\"", over);
+            Assert.Contains($"p2_name: text \"{other}\"", over);
+            Assert.Contains("p1_l10: text \"L10  0-0\"", over);
+            Assert.Contains("p2_l10: text \"L10  0-0\"", over);
+            Assert.Contains($"txtRewardRC: text \"{prize}\"", over);
+            Assert.Contains("txtRewardCC: text \"+100 CC\"", over);
+            Assert.Contains("txtBetRC: text \"9.0 RC\"", over);
+        }
+        Assert.Contains("3 FINAL 0", Line(alice, "txtMiddle"));
+        Assert.Contains("0 FINAL 3", Line(bob, "txtMiddle"));
+        foreach (var (p, rc) in new[] { (alice, "29.0 RC"), (bob, "20.0 RC") })
+        {
+            p.Until("Buy RC", 30);
+            p.Until(rc, 10);
+            Assert.Contains($"rcText: text \"{rc}\"", Line(p, "rcText"));
+            Assert.Contains("ccText: text \"100 CC\"", Line(p, "ccText"));
+        }
+    }
+
+    [Fact]
+    public void LosersRematchOpensTheWinnersBetPanelAndAcceptMovesBothToANewRoomWithTheBetCharged()
+    {
+        using var backend = new TestBackend();
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        int port = PlayToGameOver(alice, bob);
+        bob.Send("click btnRematch");
+        bob.Until("Waiting for opponent to accept");
+        alice.Until("10.0");
+        Assert.Contains("betSlider: slider 40 [8..80]", Line(alice, "betSlider"));
+        Assert.EndsWith("btnConfirmBet: button", Line(alice, "btnConfirmBet:"));
+        alice.Send("click btnConfirmBet");
+        int newPort = PortOf(alice.WaitFor("Connecting to room"));
+        Assert.NotEqual(port, newPort);
+        Assert.Equal(newPort, PortOf(bob.WaitFor("Connecting to room")));
+        alice.Until("Your Turn");
+        bob.Until("Opponent's Turn");
+        Assert.Equal((76, 40), (Rc(backend, 1), Rc(backend, 2)));
+        Assert.Contains("txtRcPrize: text \"18.0 RC\"", Line(bob, "GameCanvas/txtRcPrize"));
+        Assert.Contains("--match 2", backend.RoomLog(newPort));
+        Assert.Contains("Match started", backend.RoomLog(newPort));
+        Assert.Contains("Rematch was confirmed", backend.RoomLog(port));
+    }
+
+    [Fact]
+    public void PersonalBetLimitCapsTheWinnersSliderAndRefusalRestartsTheCountdown()
+    {
+        using var backend = new TestBackend();
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        PlayToGameOver(alice, bob);
+        bob.Send("click btnBetLimit", "slide betLimitSlider 10", "click btnBetLimitAdjustAccept", "click btnRematch");
+        bob.Until("Waiting for opponent to accept");
+        Assert.Contains("txtBetLimitWarning: text \"Max Bet : 2.2 RC\"", Line(bob, "txtBetLimitWarning:"));
+        Assert.Contains("countdownTxt: text \"\"", Line(bob, "countdownTxt"));
+        alice.Until("1.1");
+        Assert.Contains("betSlider: slider 5 [5..10]", Line(alice, "betSlider"));
+        alice.Send("click btnCancelBet");
+        foreach (var p in new[] { bob, alice })
+        {
+            p.Until("Rematch declined.");
+            p.Until("Returning to menu in");
+        }
+        Assert.Equal((116, 80), (Rc(backend, 1), Rc(backend, 2)));
+    }
+}
