@@ -353,6 +353,7 @@ public class GameManager : NetworkBehaviour
         foreach (Puck puck in pucks)
         {
             StopBody(puck.rb);
+            puck.UnscheduleReset();
             puck.Reset(null, resetDuration);
         }
         yield return new WaitForSeconds(resetDuration);
