@@ -125,6 +125,7 @@ sealed class GameProcess : IDisposable
         Send("click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
             "type passwordInputRegister password1", "click btnRegister");
         Until("RC");
+        Send("wait 0.5");
     }
 
     public void Dispose()

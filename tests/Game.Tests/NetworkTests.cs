@@ -25,9 +25,6 @@ public class NetworkTests : EngineTest
         LoginManager.ClearMatchYourTeam();
     }
 
-    // the start's Program (Backend also has a Program, so it is reached through the Game assembly)
-    static void RegisterScenes() => typeof(Scenes).Assembly.GetType("Program").GetMethod("RegisterScenes").Invoke(null, new object[] { false });
-
     static GameObject Prefab(string name, params Type[] components)
     {
         var go = new GameObject(name);
@@ -103,7 +100,7 @@ public class NetworkTests : EngineTest
 
     static void LoadGame(bool join)
     {
-        RegisterScenes();
+        Program.RegisterScenes(false);
         Cupid.CupidURI = "http://127.0.0.1";
         Cupid.RoomPort = TestPorts.Free();
         GameManager.MyTeam = Team.Red;
@@ -165,7 +162,7 @@ public class NetworkTests : EngineTest
     {
         using var backend = new TestBackend();
         using var blue = GameProcess.Client(backend);
-        RegisterScenes();
+        Program.RegisterScenes(false);
         LoginManager.AuthBaseUrl = backend.Url.TrimEnd('/');
         GameManager.DedicatedInternalApiBase = Cupid.CupidURI = backend.Url;
         Cupid.SettingsPassword = "cupid";
