@@ -233,8 +233,8 @@ namespace Mirror
                     var attr = (CommandAttribute)Attribute.GetCustomAttribute(mi, typeof(CommandAttribute))
                         ?? throw new InvalidDataException($"{mi.Name} is not a [Command]");
                     var owner = b.netIdentity.owner;
-                    if (attr.requiresAuthority && owner != null && owner != conn)
-                    { Debug.LogWarning($"NetworkServer: command {mi.Name} from {conn} on an object owned by {owner} ignored"); return; }
+                    if (attr.requiresAuthority && owner != conn)
+                    { Debug.LogWarning($"NetworkServer: command {mi.Name} from {conn} on an object it does not own ignored"); return; }
                     what = $"CommandMessage ({b.GetType().Name}.{mi.Name})";
                     NetworkBehaviour.Invoke(b, mi, args);
                 }
