@@ -13,7 +13,6 @@ namespace UnityEngine.Events
         internal List<Delegate> calls = new();
         protected void Add(Delegate d) { if (d != null) calls.Add(d); }
         protected void Remove(Delegate d) { int i = calls.LastIndexOf(d); if (i >= 0) calls.RemoveAt(i); }
-        public void RemoveAllListeners() => calls.Clear();
         protected Delegate[] Snapshot() => calls.ToArray();
         // Instantiate gives each copy its own listener list.
         internal UnityEventBase Clone() { var c = (UnityEventBase)MemberwiseClone(); c.calls = new List<Delegate>(calls); return c; }

@@ -15,7 +15,7 @@ namespace UnityEngine
     public class Rigidbody2D : Component
     {
         internal Body body;
-        float massField = 1, linDamp, angDamp;
+        float massField = 1, linDamp;
         bool kinematic, fixedRot;
         AV velSaved; float angSaved;
         internal Vector3 syncedPos; internal float syncedRot;
@@ -23,7 +23,6 @@ namespace UnityEngine
         public float gravityScale { get; set; } = 1;   // the world is top-down: there is no gravity
         public float mass { get => massField; set { massField = Math.Max(value, 0.0001f); Physics2D.UpdateMass(this); } }
         public float linearDamping { get => linDamp; set { linDamp = value; if (body != null) body.LinearDamping = value; } }
-        public float angularDamping { get => angDamp; set { angDamp = value; if (body != null) body.AngularDamping = value; } }
         public Vector2 linearVelocity
         {
             get { var v = body != null ? body.LinearVelocity : velSaved; return new Vector2(v.X, v.Y); }
@@ -47,7 +46,7 @@ namespace UnityEngine
         internal void Apply()
         {
             body.BodyType = kinematic ? BodyType.Kinematic : BodyType.Dynamic;
-            body.LinearDamping = linDamp; body.AngularDamping = angDamp; body.FixedRotation = fixedRot; body.IgnoreGravity = true;
+            body.LinearDamping = linDamp; body.FixedRotation = fixedRot; body.IgnoreGravity = true;
             body.LinearVelocity = velSaved; body.AngularVelocity = angSaved;
         }
         internal void Save() { velSaved = body.LinearVelocity; angSaved = body.AngularVelocity; }

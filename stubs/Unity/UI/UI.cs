@@ -48,16 +48,14 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic { public bool maskable = true; }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic, ICanvasRaycastFilter
     {
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;  // no pixels to test against: the whole rect counts
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
         public Type type;
-        public FillMethod fillMethod = FillMethod.Radial360;
         public int fillOrigin;
         float m_FillAmount = 1;
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
@@ -65,7 +63,6 @@ namespace UnityEngine.UI
 
     public class Mask : MonoBehaviour, ICanvasRaycastFilter
     {
-        public bool showMaskGraphic = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
         public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
