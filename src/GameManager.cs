@@ -97,8 +97,6 @@ public class GameManager : NetworkBehaviour
     private void OnDestroy()
     {
         DevSettingsPanel.OnChanged -= ApplyTuning;
-        if (instance == this)
-            instance = null;
     }
 
     private void ApplyTuning()
