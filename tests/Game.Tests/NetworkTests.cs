@@ -214,12 +214,14 @@ public class NetworkTests : EngineTest
     });
 
     [Fact]
-    public void CrowdPlaysInGameAndLeavingReturnsToMenuMusic() => PlayMatch(blue =>
+    public void CrowdPlaysInGameCheersAGoalAndLeavingReturnsToMenuMusic() => PlayMatch(blue =>
     {
         var audio = AudioManager.instance;
         var crowd = new[] { audio.crowdSfxSourceA, audio.crowdSfxSourceB };
         Assert.True(RunUntil(() => crowd.Any(s => s.isPlaying && s.clip == audio.audioDirectory.crowdAmbientNoise[0])
             && audio.musicSource.volume == 0, 5));
+        DeviceConsole.Execute("drag 0 -1.5 0 -4.5");   // Red's straight full pull scores: the goal sequence cheers
+        Assert.True(RunUntil(() => crowd.Any(s => s.isPlaying && s.clip == audio.audioDirectory.crowdCheering[0]), 8));
         DeviceConsole.Execute("click btnLeaveGame");
         Assert.True(RunUntil(() => MainMenuManager.instance != null && audio.musicSource.volume > 0.9f, 10));
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
