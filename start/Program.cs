@@ -30,7 +30,7 @@ public static class Program
         return 0;
     }
 
-    public static Dictionary<string, string> ParseArgs(string[] args)
+    static Dictionary<string, string> ParseArgs(string[] args)
     {
         var settings = new Dictionary<string, string>();
         for (int i = 0; i < args.Length; i++)
@@ -53,14 +53,14 @@ public static class Program
         SceneManager.RegisterScene("Game", () => Scenes.BuildGame(server));
     }
 
-    public static void StartClient()
+    static void StartClient()
     {
         RegisterScenes(false);
         SceneManager.LoadScene("Intro");
         DeviceConsole.Start(Console.In, Console.Out);
     }
 
-    public static void StartServer(int port, int matchId, string secret)
+    static void StartServer(int port, int matchId, string secret)
     {
         RegisterScenes(true);
         SceneManager.LoadScene("Game");
