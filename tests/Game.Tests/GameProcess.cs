@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -28,6 +32,17 @@ sealed class TestBackend : IDisposable
         }.Concat(extra).ToArray(), services);
         App.StartAsync().GetAwaiter().GetResult();
         Url = App.Urls.First();
+    }
+
+    static readonly HttpClient Http = new HttpClient();
+
+    /// <summary>A GET, or a POST of the given JSON, with the player's token when given.</summary>
+    public JsonNode Call(string path, string json = null, string token = null)
+    {
+        var req = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, Url + path);
+        if (json != null) req.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return JsonNode.Parse(Http.Send(req).Content.ReadAsStringAsync().Result);
     }
 
     public string RoomLog(int port) => File.ReadAllText(Path.Combine(Logs, $"room-{port}.log"));
@@ -126,6 +141,25 @@ sealed class GameProcess : IDisposable
             "type passwordInputRegister password1", "click btnRegister");
         Until("RC");
         Send("wait 0.5");
+    }
+
+    /// <summary>Both signed in: Red presses Play first, then Blue. Answers the match and the room's port.</summary>
+    public static (int Match, int Port) PressPlay(GameProcess red, GameProcess blue)
+    {
+        red.Send("click btnGameModes", "click btnPlay", "wait 1.5", "mark");
+        red.WaitFor("> mark");
+        blue.Send("click btnGameModes", "click btnPlay");
+        string[] found = red.WaitFor("found on port").Split(' ');
+        Assert.Equal("Red", found[^1]);
+        Assert.Equal(string.Join(' ', found[..^1]) + " Blue", blue.WaitFor("found on port"));
+        return (int.Parse(found[2]), int.Parse(found[6]));
+    }
+
+    /// <summary>Waits until both clients show that it is the mover's turn.</summary>
+    public static void Turn(GameProcess mover, GameProcess other)
+    {
+        mover.Until("Your Turn");
+        other.Until("Opponent's Turn");
     }
 
     public void Dispose()

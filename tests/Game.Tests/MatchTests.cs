@@ -1,30 +1,19 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 
 /// <summary>A match as two players play it: two clients, the web services and the room they start.</summary>
 public class MatchTests
 {
-    static readonly HttpClient Http = new HttpClient();
     const string RedShot = "drag 0 -1.5 0 -4.5", BlueShot = "drag 0 1.5 0 4.5", BlueNudge = "drag 1.3 2.8 1.3 2.4";
 
-    static JsonNode Get(TestBackend backend, string path, string token = null)
-    {
-        var req = new HttpRequestMessage(HttpMethod.Get, backend.Url + path);
-        if (token != null) req.Headers.Authorization = new("Bearer", token);
-        return JsonNode.Parse(Http.Send(req).Content.ReadAsStringAsync().Result);
-    }
-
-    static int Rc(TestBackend backend, int id) => (int)Get(backend, $"/players/{id}/rc")["rc"];
+    static int Rc(TestBackend backend, int id) => (int)backend.Call($"/players/{id}/rc")["rc"];
 
     static JsonNode User(TestBackend backend, string name)
     {
-        var body = new StringContent($"{{\"username\":\"{name}\",\"password\":\"password1\"}}", Encoding.UTF8, "application/json");
-        string token = (string)JsonNode.Parse(Http.PostAsync(backend.Url + "/auth/login", body).Result.Content.ReadAsStringAsync().Result)["token"];
-        return Get(backend, "/auth/user", token)["user"];
+        string token = (string)backend.Call("/auth/login", $"{{\"username\":\"{name}\",\"password\":\"password1\"}}")["token"];
+        return backend.Call("/auth/user", token: token)["user"];
     }
 
     static string Line(GameProcess p, string filter) => string.Join("\n", p.Screen(filter));
@@ -36,25 +25,12 @@ public class MatchTests
     {
         alice.Register("alice");
         bob.Register("bob");
-        alice.Send("click btnGameModes", "click btnPlay", "wait 1.5", "mark");
-        alice.WaitFor("> mark");
-        bob.Send("click btnGameModes", "click btnPlay");
-        string found = alice.WaitFor("found on port");
-        Assert.EndsWith(" as Red", found);
-        Assert.EndsWith($"on port {PortOf(found)} as Blue", bob.WaitFor("found on port"));
-        return PortOf(found);
-    }
-
-    /// <summary>Waits until both clients show that it is the mover's turn.</summary>
-    static void Turn(GameProcess mover, GameProcess other)
-    {
-        mover.Until("Your Turn");
-        other.Until("Opponent's Turn");
+        return GameProcess.PressPlay(alice, bob).Port;
     }
 
     static void Shoot(GameProcess mover, GameProcess other, string drag)
     {
-        Turn(mover, other);
+        GameProcess.Turn(mover, other);
         mover.Send(drag);
     }
 
@@ -80,7 +56,7 @@ public class MatchTests
         using var bob = GameProcess.Client(backend);
         int port = Start(alice, bob);
         Shoot(alice, bob, RedShot);
-        Turn(bob, alice);
+        GameProcess.Turn(bob, alice);
         string log = backend.RoomLog(port);
         Assert.Contains("GOAL! Red", log);
         Assert.Contains("Goal for Red: 1-0", log);
@@ -88,7 +64,7 @@ public class MatchTests
         Assert.Contains("Resetting puck", log);
         // Blue's own straight shot scores only from the ball and its puck put back on their spots.
         bob.Send(BlueShot);
-        Turn(alice, bob);
+        GameProcess.Turn(alice, bob);
         Assert.Contains("Goal for Blue: 1-1", backend.RoomLog(port));
     }
 
