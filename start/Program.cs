@@ -11,6 +11,18 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        var settings = Configure(args);
+        if (settings.ContainsKey("server"))
+            StartServer(int.Parse(Setting(settings, "port") ?? "7777"), int.Parse(Setting(settings, "match") ?? "0"), Setting(settings, "secret"));
+        else
+            StartClient();
+        Engine.Run();
+        return 0;
+    }
+
+    /// <summary>Points the game at its web services and prefs file from the command line.</summary>
+    public static Dictionary<string, string> Configure(string[] args)
+    {
         var settings = ParseArgs(args);
         string api = Setting(settings, "api");
         if (api != null)
@@ -21,13 +33,7 @@ public static class Program
         Cupid.CupidURI = Setting(settings, "cupid") ?? Cupid.CupidURI;
         Cupid.SettingsPassword = Setting(settings, "cupid-password") ?? Cupid.SettingsPassword;
         PlayerPrefs.FilePath = Setting(settings, "prefs");
-
-        if (settings.ContainsKey("server"))
-            StartServer(int.Parse(Setting(settings, "port") ?? "7777"), int.Parse(Setting(settings, "match") ?? "0"), Setting(settings, "secret"));
-        else
-            StartClient();
-        Engine.Run();
-        return 0;
+        return settings;
     }
 
     static Dictionary<string, string> ParseArgs(string[] args)

@@ -43,11 +43,7 @@ public class MenuTests : EngineTest
     {
         Engine.Reset();
         Cupid.Settings = null;
-        LoginManager.AuthBaseUrl = b.Url.TrimEnd('/');
-        GameManager.DedicatedInternalApiBase = b.Url;
-        Cupid.CupidURI = cupid ?? b.Url;
-        Cupid.SettingsPassword = "cupid";
-        PlayerPrefs.FilePath = prefs;
+        Program.Configure(new[] { "--api", b.Url, "--cupid", cupid ?? b.Url, "--cupid-password", "cupid", "--prefs", prefs });
         SceneManager.LoadScene("Intro");
         Engine.Step();
     }

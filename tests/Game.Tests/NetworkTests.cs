@@ -163,9 +163,7 @@ public class NetworkTests : EngineTest
         using var backend = new TestBackend();
         using var blue = GameProcess.Client(backend);
         Program.RegisterScenes(false);
-        LoginManager.AuthBaseUrl = backend.Url.TrimEnd('/');
-        GameManager.DedicatedInternalApiBase = Cupid.CupidURI = backend.Url;
-        Cupid.SettingsPassword = "cupid";
+        Program.Configure(new[] { "--api", backend.Url, "--cupid", backend.Url, "--cupid-password", "cupid" });
         SceneManager.LoadScene("Intro");
         Assert.True(RunUntil(() => Time.frameCount > 2 && ((UnityEngine.UI.Button)Field(LoginManager.instance, "btnRegister")).interactable));
         foreach (string line in new[] { "click tabRegister", "type usernameInputRegister redplayer",
