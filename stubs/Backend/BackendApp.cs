@@ -8,7 +8,7 @@ namespace Backend;
 public sealed class BackendOptions
 {
     public string Secret, CupidPassword, TableSettingsFile, GameCommand, LogsDir;
-    public int PortMin, PortMax, EntryFee, BetFee, RcPrize, ParticipantCc, StartingRc, WaitingTime;
+    public int PortMin, PortMax, EntryFee, BetFee, RcPrize, ParticipantCc, WaitingTime;
 
     public static BackendOptions From(IConfiguration c) => new()
     {
@@ -23,7 +23,6 @@ public sealed class BackendOptions
         RcPrize = c.GetValue("rc-prize", 36),           // coins: 9.0 RC, the pot less 10%
         BetFee = c.GetValue("bet-fee", 10),             // percent kept from a rematch pot
         ParticipantCc = c.GetValue("participant-cc", 100),
-        StartingRc = c.GetValue("starting-rc", 0),      // coins given to a new user
         WaitingTime = c.GetValue("waiting-time", 10),   // seconds a queue entry lives unseen
     };
 }

@@ -84,7 +84,7 @@ sealed class BackendState(BackendOptions o, IRcBilling billing, Rooms rooms)
             if (users.Values.Any(u => u.Email == email)) return Err(409, "Email is already registered");
             var user = new User
             {
-                Id = users.Count + 1, Username = username, Email = email, Salt = salt, Hash = hash, Rc = o.StartingRc, CreatedAt = Now
+                Id = users.Count + 1, Username = username, Email = email, Salt = salt, Hash = hash, CreatedAt = Now
             };
             users[user.Id] = user;
             return J(new { ok = true, token = NewToken(user) });

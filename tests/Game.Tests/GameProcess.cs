@@ -13,7 +13,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-/// <summary>The web services stand-in in this process, on a free loopback port.</summary>
+/// <summary>The web services stand-in in this process, on a free loopback port; paid, it bills RC purchases with the tests' PaidBilling.</summary>
 sealed class TestBackend : IDisposable
 {
     public static readonly string GameDll = Path.Combine(AppContext.BaseDirectory, "Game.dll");
@@ -21,15 +21,15 @@ sealed class TestBackend : IDisposable
     public readonly string Url;
     public readonly string Logs = Directory.CreateTempSubdirectory("rooms").FullName;
 
-    public TestBackend(int startingRc = 100, Action<IServiceCollection> services = null, params string[] extra)
+    public TestBackend(bool paid = false, params string[] extra)
     {
         int portMin = TestPorts.Free() % 20000 + 30000;
         App = Backend.BackendApp.Build(new[]
         {
             "--urls", "http://127.0.0.1:0", "--secret", "test-secret", "--cupid-password", "cupid",
-            "--starting-rc", startingRc.ToString(), "--logs", Logs, "--game", $"dotnet \"{GameDll}\"",
+            "--logs", Logs, "--game", $"dotnet \"{GameDll}\"",
             "--port-min", portMin.ToString(), "--port-max", (portMin + 20).ToString(),
-        }.Concat(extra).ToArray(), services);
+        }.Concat(extra).ToArray(), paid ? s => s.AddSingleton<Backend.IRcBilling, PaidBilling>() : null);
         App.StartAsync().GetAwaiter().GetResult();
         Url = App.Urls.First();
     }
@@ -128,7 +128,7 @@ sealed class GameProcess : IDisposable
         }
     }
 
-    /// <summary>Signs up once the sign-in screen's startup check has let its buttons go.</summary>
+    /// <summary>Signs up once the sign-in screen's startup check has let its buttons go, then buys 25.0 RC on the menu's buy screen.</summary>
     public void Register(string name)
     {
         for (int i = 0; i < 100; i++)
@@ -140,6 +140,11 @@ sealed class GameProcess : IDisposable
         Send("click tabRegister", $"type usernameInputRegister {name}", $"type emailInputRegister {name}@example.com",
             "type passwordInputRegister password1", "click btnRegister");
         Until("RC");
+        foreach (var (pack, rc) in new[] { ("btnBuyUsd20", "20.0 RC"), ("btnBuyUsd5", "25.0 RC") })
+        {
+            Send("click btnBuyRc", "click " + pack, "click btnBackdummyBuyScreen");
+            Until(rc);
+        }
         Send("wait 0.5");
     }
 

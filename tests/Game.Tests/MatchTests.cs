@@ -51,7 +51,7 @@ public class MatchTests
     [Fact]
     public void GoalScoresResetsTheBallAndPucksAndGivesTheTurnToTheConceder()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = Start(alice, bob);
@@ -71,7 +71,7 @@ public class MatchTests
     [Fact]
     public void UnplayedTurnPassesWhenItsTimerRunsOutAndTheTimerShowsOnBoth()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = Start(alice, bob);
@@ -96,7 +96,7 @@ public class MatchTests
     [Fact]
     public void ThirdGoalEndsTheGamePaysTheWinnerAndShowsGameOverOnBoth()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = PlayToGameOver(alice, bob);
@@ -131,7 +131,7 @@ public class MatchTests
     [Fact]
     public void LosersRematchOpensTheWinnersBetPanelAndAcceptMovesBothToANewRoomWithTheBetCharged()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = PlayToGameOver(alice, bob);
@@ -156,7 +156,7 @@ public class MatchTests
     [Fact]
     public void PersonalBetLimitCapsTheWinnersSliderAndRefusalRestartsTheCountdown()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         PlayToGameOver(alice, bob);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Backend;
-using Microsoft.Extensions.DependencyInjection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -32,9 +31,9 @@ public class MenuTests : EngineTest
         owned.ForEach(d => d.Dispose());
     }
 
-    TestBackend Backend(int rc = 100, bool paid = false, params string[] extra)
+    TestBackend Backend(bool paid = false, params string[] extra)
     {
-        var b = new TestBackend(rc, paid ? s => s.AddSingleton<IRcBilling, PaidBilling>() : null, extra);
+        var b = new TestBackend(paid, extra);
         owned.Add(b);
         return b;
     }
@@ -136,10 +135,11 @@ public class MenuTests : EngineTest
     [Fact]
     public void MenuShowsProfileFeesFromCupidAndBlocksPlayBelowTheFee()
     {
-        Start(Backend(30, extra: new[] { "--entry-fee", "40", "--rc-prize", "72" }));
+        Start(Backend(true, "--entry-fee", "40", "--rc-prize", "72"));
         Register("frank");
         Assert.Equal("0 CC", Text("ccText"));
-        Assert.Equal("7.2 RC", Text("rcText"));
+        Buy("btnBuyUsd5");
+        Assert.Equal("5.0 RC", Text("rcText"));
         Until(() => Menu.entryFeeTxt.text == "10.0 RC" && Menu.rcPrizeTxt.text == "18.0 RC");
         Until(() => Menu.rcPlayText.text == "Not enough RC to play");
         Do("click btnGameModes", "click btnPlay");
@@ -169,29 +169,30 @@ public class MenuTests : EngineTest
         Start(unpaid);
         Register("hank");
         Buy("btnBuyUsd5");
-        Assert.Equal("25.0 RC", Text("rcText"));
+        Assert.Equal("0.0 RC", Text("rcText"));
         Start(unpaid);
         InMenu("hank");
-        Assert.Equal("25.0 RC", Text("rcText"));
+        Assert.Equal("0.0 RC", Text("rcText"));
         prefs = NewPrefs();
         Start(Backend(paid: true));
         Register("hank");
         Buy("btnBuyUsd20");
-        Assert.Equal("45.0 RC", Text("rcText"));
+        Assert.Equal("20.0 RC", Text("rcText"));
     }
 
     [Fact]
     public void WithdrawalStatusAndTheAddressPastedAndKept()
     {
-        Start(Backend(40));
+        Start(Backend());
         Register("ivy");
         Do("click btnWithdrawalScreen");
         Assert.Equal("Enter a valid wallet address to withdraw safely.", Menu.txtWithdrawStatus.text);
         Do("clipboard 0xABC123", "click btnPaste");
         Assert.Equal("0xABC123", Menu.inputCryptoAddress.text);
         Assert.StartsWith("Your RC balance is below the minimum", Menu.txtWithdrawStatus.text);
-        Start(Backend(100));
+        Start(Backend(true));
         Register("jack");
+        Buy("btnBuyUsd20");
         Do("click btnWithdrawalScreen");
         Assert.Equal("0xABC123", Menu.inputCryptoAddress.text);
         Assert.Equal("Withdrawal costs 500 CC. Your CC balance is below 500 CC.", Menu.txtWithdrawStatus.text);
@@ -233,7 +234,7 @@ public class MenuTests : EngineTest
     [Fact]
     public void FirstRunTutorialAdvancesSkipsAndEndsWhenMatchmakingStarts()
     {
-        var b = Backend(0, paid: true);
+        var b = Backend(paid: true);
         Start(b);
         Register("mia");
         Assert.True(Shown("btnSkip"));

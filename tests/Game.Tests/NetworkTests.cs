@@ -157,10 +157,10 @@ public class NetworkTests : EngineTest
         Assert.Equal(3f, UnityEngine.Object.FindObjectOfType<Ball>().rb.linearDamping);
     }
 
-    /// <summary>Red signs up and queues first in this process, through the start's scenes; Blue is a client process.</summary>
+    /// <summary>Red signs up, buys 5.0 RC and queues first in this process, through the start's scenes; Blue is a client process.</summary>
     static void PlayMatch(Action<GameProcess> play)
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var blue = GameProcess.Client(backend);
         Program.RegisterScenes(false);
         Program.Configure(new[] { "--api", backend.Url, "--cupid", backend.Url, "--cupid-password", "cupid" });
@@ -170,6 +170,10 @@ public class NetworkTests : EngineTest
                      "type emailInputRegister red@example.com", "type passwordInputRegister password1", "click btnRegister" })
             DeviceConsole.Execute(line);
         Assert.True(RunUntil(() => MainMenuManager.instance != null && ((TMP_Text)Field(MainMenuManager.instance, "rcText")).text.EndsWith(" RC"), 15));
+        DeviceConsole.Execute("click btnBuyRc");
+        DeviceConsole.Execute("click btnBuyUsd5");
+        Assert.True(RunUntil(() => ((TMP_Text)Field(MainMenuManager.instance, "rcText")).text == "5.0 RC"));
+        DeviceConsole.Execute("click btnBackdummyBuyScreen");
         DeviceConsole.Execute("click btnGameModes");
         DeviceConsole.Execute("click btnPlay");
         RunUntil(() => false, 1.5f);   // Red's first poll: first in the queue

@@ -7,8 +7,13 @@ using Xunit;
 
 public class RoomTests
 {
-    static string SignUp(TestBackend backend, string name) =>
-        (string)backend.Call("/auth/register", $"{{\"username\":\"{name}\",\"email\":\"{name}@example.com\",\"password\":\"password1\"}}")["token"];
+    /// <summary>Signs up through the web services and buys 20.0 RC; answers the token.</summary>
+    static string SignUp(TestBackend backend, string name)
+    {
+        string token = (string)backend.Call("/auth/register", $"{{\"username\":\"{name}\",\"email\":\"{name}@example.com\",\"password\":\"password1\"}}")["token"];
+        Assert.True((bool)backend.Call("/auth/purchase-rc", "{\"pack\":\"usd_20\"}", token)["ok"]);
+        return token;
+    }
 
     /// <summary>The web services' own record of a room or a match (internal state, read by reflection).</summary>
     static object State(TestBackend backend, string service, string table, int key, string field)
@@ -19,24 +24,18 @@ public class RoomTests
         return row.GetType().GetField(field, all).GetValue(row);
     }
 
-    static void Register(GameProcess p, string name)
-    {
-        p.Register(name);
-        p.Until("25.0 RC");
-    }
-
     /// <summary>Both register; Alice presses Play first (Red), then Bob.</summary>
     static (int Match, int Port) PressPlay(GameProcess alice, GameProcess bob)
     {
-        Register(alice, "alice");
-        Register(bob, "bob");
+        alice.Register("alice");
+        bob.Register("bob");
         return GameProcess.PressPlay(alice, bob);
     }
 
     [Fact]
     public void TwoPlayersPressPlayAndMeetInOneRoomOnOppositeTeams()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = PressPlay(alice, bob).Port;
@@ -60,11 +59,11 @@ public class RoomTests
     [Fact]
     public void PlayerWhoCancelsLeavesTheQueueAndIsNotMatched()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var carol = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        Register(carol, "carol");
-        Register(bob, "bob");
+        carol.Register("carol");
+        bob.Register("bob");
         carol.Send("click btnGameModes", "click btnPlay", "wait 1.5", "click btnCancelMatchmaking", "wait 0.5", "mark");
         carol.WaitFor("> mark");
         bob.Send("click btnGameModes", "click btnPlay", "wait 3", "mark");
@@ -79,7 +78,7 @@ public class RoomTests
     [Fact]
     public void EmotesShowOnBothClientsAtTheSendersSide()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         PressPlay(alice, bob);
@@ -97,7 +96,7 @@ public class RoomTests
     [Fact]
     public void ClientWhoseServerDiesReopensTheRoomAndReconnects()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         int port = PressPlay(alice, bob).Port;
@@ -117,7 +116,7 @@ public class RoomTests
     [Fact]
     public void DedicatedServerStartedByHandWaitsForItsTwoPlayers()
     {
-        using var backend = new TestBackend(100, null, "--game", "true");
+        using var backend = new TestBackend(true, "--game", "true");
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         var (match, port) = PressPlay(alice, bob);
@@ -134,7 +133,7 @@ public class RoomTests
     [Fact]
     public void ServerLeftWithoutPlayersReportsItsRoomClosedAndExits()
     {
-        using var backend = new TestBackend();
+        using var backend = new TestBackend(paid: true);
         backend.Call("/queue", "{}", SignUp(backend, "alice"));
         var room = backend.Call("/queue", "{}", SignUp(backend, "bob"))["for_red"];
         int port = (int)room["Port"], match = (int)room["match_id"];
