@@ -148,9 +148,11 @@ sealed class GameProcess : IDisposable
         Send("wait 0.5");
     }
 
-    /// <summary>Both signed in: Red presses Play first, then Blue. Answers the match and the room's port.</summary>
+    /// <summary>Red signs up as alice (id 1) and Blue as bob (id 2); Red presses Play first, then Blue. Answers the match and the room's port.</summary>
     public static (int Match, int Port) PressPlay(GameProcess red, GameProcess blue)
     {
+        red.Register("alice");
+        blue.Register("bob");
         red.Send("click btnGameModes", "click btnPlay", "wait 1.5", "mark");
         red.WaitFor("> mark");
         blue.Send("click btnGameModes", "click btnPlay");

@@ -20,14 +20,6 @@ public class MatchTests
 
     static int PortOf(string line) => int.Parse(line.Split(':', ' ').Last(s => s.Length > 0 && char.IsDigit(s[0])));
 
-    /// <summary>Alice (id 1) presses Play first and is Red, then Bob (id 2, Blue); answers the room's port once the match started.</summary>
-    static int Start(GameProcess alice, GameProcess bob)
-    {
-        alice.Register("alice");
-        bob.Register("bob");
-        return GameProcess.PressPlay(alice, bob).Port;
-    }
-
     static void Shoot(GameProcess mover, GameProcess other, string drag)
     {
         GameProcess.Turn(mover, other);
@@ -37,7 +29,7 @@ public class MatchTests
     /// <summary>Red scores three straight shots while Blue nudges a side puck; the game-over canvas shows on both.</summary>
     static int PlayToGameOver(GameProcess alice, GameProcess bob)
     {
-        int port = Start(alice, bob);
+        int port = GameProcess.PressPlay(alice, bob).Port;
         for (int goal = 1; goal <= 3; goal++)
         {
             Shoot(alice, bob, RedShot);
@@ -54,7 +46,7 @@ public class MatchTests
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        int port = Start(alice, bob);
+        int port = GameProcess.PressPlay(alice, bob).Port;
         Shoot(alice, bob, RedShot);
         GameProcess.Turn(bob, alice);
         string log = backend.RoomLog(port);
@@ -74,7 +66,7 @@ public class MatchTests
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        int port = Start(alice, bob);
+        int port = GameProcess.PressPlay(alice, bob).Port;
         foreach (var p in new[] { alice, bob })
             p.Send("until :10 30");
         foreach (var p in new[] { alice, bob })

@@ -24,21 +24,13 @@ public class RoomTests
         return row.GetType().GetField(field, all).GetValue(row);
     }
 
-    /// <summary>Both register; Alice presses Play first (Red), then Bob.</summary>
-    static (int Match, int Port) PressPlay(GameProcess alice, GameProcess bob)
-    {
-        alice.Register("alice");
-        bob.Register("bob");
-        return GameProcess.PressPlay(alice, bob);
-    }
-
     [Fact]
     public void TwoPlayersPressPlayAndMeetInOneRoomOnOppositeTeams()
     {
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        int port = PressPlay(alice, bob).Port;
+        int port = GameProcess.PressPlay(alice, bob).Port;
         foreach (var p in new[] { alice, bob })
         {
             p.Until("VS", 10);
@@ -81,7 +73,7 @@ public class RoomTests
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        PressPlay(alice, bob);
+        GameProcess.PressPlay(alice, bob);
         GameProcess.Turn(alice, bob);
         bob.Send("click btnEmote", "click emote Nice shot!", "wait 0.5", "click btnEmote", "click emoji2", "wait 0.3");
         foreach (var p in new[] { bob, alice })
@@ -99,7 +91,7 @@ public class RoomTests
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        int port = PressPlay(alice, bob).Port;
+        int port = GameProcess.PressPlay(alice, bob).Port;
         GameProcess.Turn(alice, bob);
         ((Process)State(backend, "Rooms", "byPort", port, "Proc")).Kill(true);
         var clock = Stopwatch.StartNew();
@@ -119,7 +111,7 @@ public class RoomTests
         using var backend = new TestBackend(true, "--game", "true");
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        var (match, port) = PressPlay(alice, bob);
+        var (match, port) = GameProcess.PressPlay(alice, bob);
         using var server = new GameProcess("--server", "--port", port.ToString(), "--match", match.ToString(),
             "--api", backend.Url, "--secret", "test-secret");
         server.WaitFor($"Dedicated server for match {match} listening on port {port}");
