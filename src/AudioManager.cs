@@ -38,6 +38,7 @@ public class AudioManager : MonoBehaviour
 
     Coroutine _introRoutine;
     Coroutine _goalSfxSequenceRoutine;
+    CrowdNoiseType _crowdTypeBeforeGoal;
 
     void Awake()
     {
@@ -102,6 +103,9 @@ public class AudioManager : MonoBehaviour
         }
 
         _inGame = false;
+        if (_goalSfxSequenceRoutine != null)
+            StopCoroutine(_goalSfxSequenceRoutine);
+        _goalSfxSequenceRoutine = null;
         FadeOutAndDisableCrowdSources();
 
         if (musicSource == null)
@@ -389,13 +393,15 @@ public class AudioManager : MonoBehaviour
 
         if (_goalSfxSequenceRoutine != null)
             StopCoroutine(_goalSfxSequenceRoutine);
+        else
+            _crowdTypeBeforeGoal = _currentCrowdNoiseType;
 
         _goalSfxSequenceRoutine = StartCoroutine(GoalScoredSfxSequenceRoutine());
     }
 
     IEnumerator GoalScoredSfxSequenceRoutine()
     {
-        CrowdNoiseType typeBefore = _currentCrowdNoiseType;
+        CrowdNoiseType typeBefore = _crowdTypeBeforeGoal;
         instance.SetCrowdNoiseType(CrowdNoiseType.Cheer);
 
         AudioClip netClip = PickRandomClip(audioDirectory.ballHitNet);

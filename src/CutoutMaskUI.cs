@@ -13,6 +13,8 @@ public class CutoutMaskUI : Image
     Graphic cachedMaskGraphic;
     bool storedMaskGraphicRaycast;
     bool storedMaskGraphicRaycastValid;
+    Material cutoutMaterial;
+    Material cutoutMaterialSource;
 
     public override bool Raycast(Vector2 sp, Camera eventCamera)
     {
@@ -24,9 +26,14 @@ public class CutoutMaskUI : Image
     {
         get
         {
-            var mat = new Material(base.materialForRendering);
-            mat.SetInt( "_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual );
-            return mat;
+            var source = base.materialForRendering;
+            if (cutoutMaterial == null || cutoutMaterialSource != source)
+            {
+                cutoutMaterialSource = source;
+                cutoutMaterial = new Material(source);
+                cutoutMaterial.SetInt( "_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual );
+            }
+            return cutoutMaterial;
         }
     }
 
@@ -72,7 +79,7 @@ public class CutoutMaskUI : Image
 
     private bool IsInsidePassThroughHole(Vector2 screenPoint, Camera eventCamera)
     {
-        if (raycastPassThroughRects != null)
+        if (raycastPassThroughRects != null && raycastPassThroughRects.Length > 0)
         {
             for (int i = 0; i < raycastPassThroughRects.Length; i++)
             {
@@ -80,6 +87,7 @@ public class CutoutMaskUI : Image
                 if (r != null && RectTransformUtility.RectangleContainsScreenPoint(r, screenPoint, eventCamera))
                     return true;
             }
+            return false;
         }
 
         var mask = cachedParentMask != null ? cachedParentMask : GetComponentInParent<Mask>();

@@ -34,14 +34,14 @@ public class DevOptionItem : MonoBehaviour
 
     private void OnEndEditMin(string value)
     {
-        float.TryParse(value, out var number);
-        slider.minValue = number;
+        if (float.TryParse(value, out var number))
+            slider.minValue = number;
     }
 
     private void OnEndEditMax(string value)
     {
-        float.TryParse(value, out var number);
-        slider.maxValue = number;
+        if (float.TryParse(value, out var number))
+            slider.maxValue = number;
     }
 
     private void OnEndEditValue(string value)

@@ -105,6 +105,8 @@ public class GameOverCanvas : MonoBehaviour
     Team myTeam;
     float rcPrize;
     Coroutine countdownCoroutine;
+    // Set once a rematch is asked for; from then on only its answer changes the rematch button and countdown.
+    bool rematchAsked;
 
     void Awake()
     {
@@ -198,7 +200,7 @@ public class GameOverCanvas : MonoBehaviour
 
     /// <summary>
     /// Rematch wager slider is always built from current balances + bet limits.
-    /// 10% minimum (at least 5), 50% default.
+    /// 10% minimum (at least 5, unless the ceiling is lower), 50% default.
     /// </summary>
     void ApplyRematchBetSliderLimits()
     {
@@ -214,7 +216,7 @@ public class GameOverCanvas : MonoBehaviour
         }
         else
         {
-            betSlider.minValue = Mathf.Clamp(maxStake / 10f, 5f, 10000f);
+            betSlider.minValue = Mathf.Clamp(maxStake / 10f, Mathf.Min(5f, maxStake), 10000f);
             betSlider.value = Mathf.Clamp((float)(maxStake / 2), betSlider.minValue, maxStake);
         }
 
@@ -366,6 +368,7 @@ public class GameOverCanvas : MonoBehaviour
 
         if (val)
         {
+            rematchAsked = true;
             if (countdownCoroutine != null)
             {
                 StopCoroutine(countdownCoroutine);
@@ -577,8 +580,9 @@ public class GameOverCanvas : MonoBehaviour
             o.DOScale(OriginalScales[o], time2).SetEase(Ease.InOutBack);
         }
 
-        // Start the return-to-menu countdown
-        countdownCoroutine = StartCoroutine(CoroutineCountdown());
+        // Start the return-to-menu countdown, unless a rematch was asked for meanwhile
+        if (!rematchAsked)
+            countdownCoroutine = StartCoroutine(CoroutineCountdown());
     }
 
     IEnumerator CoroutineSetTextNumber(float number, TMP_Text text, float speed = 100f, string formatting = "N0", string prefix = "", string suffix = "")
@@ -684,8 +688,8 @@ public class GameOverCanvas : MonoBehaviour
     /// <summary>
     /// Writes the current player rc values to the balance panel texts,
     /// or the given placeholder instead when it is not null.
-    /// Without a placeholder, rematch availability and the open rematch panel's
-    /// slider limits are refreshed.
+    /// Without a placeholder, rematch availability (until a rematch is asked for) and
+    /// the open rematch panel's slider limits are refreshed.
     /// </summary>
     void ApplyRcBalancesToUi(string loadingPlaceholder)
     {
@@ -707,7 +711,8 @@ public class GameOverCanvas : MonoBehaviour
 
         if (loadingPlaceholder == null)
         {
-            UpdateRematchAvailability();
+            if (!rematchAsked)
+                UpdateRematchAvailability();
             if (rematchPanel != null && rematchPanel.alpha > 0.01f)
             {
                 ApplyRematchBetSliderLimits();

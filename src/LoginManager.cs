@@ -156,7 +156,7 @@ public class LoginManager : MonoBehaviour
     private bool _userDataReadRefreshPending;
 
     /// <summary>
-    /// Set by the first LoginManager to wake. Any later copy destroys itself in Awake.
+    /// Set by the latest LoginManager to wake, which destroys any earlier copy in Awake.
     /// </summary>
     public static LoginManager instance = null;
 
@@ -165,13 +165,12 @@ public class LoginManager : MonoBehaviour
         error_txt.text = "";
         HideServerMessagePanels();
         AuthToken = PlayerPrefs.GetString(PlayerPrefsAuthKey, "");
-        // A second LoginManager, for example when the login scene is loaded again, destroys its
-        // own GameObject, so the first instance and its running coroutines stay in charge.
+        // A second LoginManager, for example when the login scene is loaded again, takes over from
+        // the first, whose buttons went with its scene, so the singleton drives this scene's buttons.
         if (instance != null)
         {
-            // remove other instances of this script (if any) to enforce the singleton pattern
-            Destroy(gameObject);
-            return;
+            // remove the other instance of this script to enforce the singleton pattern
+            Destroy(instance.gameObject);
         }
         instance = this;
         DontDestroyOnLoad(gameObject);
@@ -447,10 +446,17 @@ public class LoginManager : MonoBehaviour
                 yield break;
             }
 
-            // Success needs both ok and a non-empty token. Any other parsed result shows the
-            // server's error text, or "Request failed" when there is none.
-            var parsed = JsonUtility.FromJson<AuthApiResponse>(text);
-            if (parsed.ok && !string.IsNullOrEmpty(parsed.token))
+            // Success needs both ok and a non-empty token. Any other result, a body that is not
+            // JSON included, shows the server's error text, or "Request failed" when there is none.
+            AuthApiResponse parsed = null;
+            try
+            {
+                parsed = JsonUtility.FromJson<AuthApiResponse>(text);
+            }
+            catch (Exception)
+            {
+            }
+            if (parsed != null && parsed.ok && !string.IsNullOrEmpty(parsed.token))
             {
                 // The token is stored and persisted before the profile fetch, because
                 // FetchUserDataCoroutine reads AuthToken for its header. If that fetch fails, the
@@ -477,7 +483,7 @@ public class LoginManager : MonoBehaviour
             }
             else
             {
-                error_txt.text = string.IsNullOrEmpty(parsed.error) ? "Request failed" : parsed.error;
+                error_txt.text = parsed == null || string.IsNullOrEmpty(parsed.error) ? "Request failed" : parsed.error;
             }
         }
 

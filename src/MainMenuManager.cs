@@ -63,6 +63,8 @@ public class MainMenuManager : MonoBehaviour
 
  void Start()
  {
+ if (LoginManager.instance == null)
+ return; // Awake is already loading the sign-in scene
  LoginManager.OnUserDataUpdated += OnUserUpdated;
  usernameText.text = "";
  ccText.text = "";

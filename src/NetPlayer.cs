@@ -588,6 +588,10 @@ public class NetPlayer : NetworkBehaviour
             // Give client a sec to say its byee or smth
             StartCoroutine(CoroutineOnRematchConfirmedServer());
         }
+        else
+        {
+            OnRematchCancelledServer();
+        }
     }
 
     IEnumerator CoroutineOnRematchConfirmedServer()

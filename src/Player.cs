@@ -41,7 +41,7 @@ public class Player : NetworkBehaviour
         if (isServer)
         {
             Vector3 _direction = new Vector3(input.x, 0, input.y);
-            transform.Translate(_direction * movingSpeed);
+            transform.Translate(_direction * movingSpeed * Time.deltaTime);
         }
     }
 

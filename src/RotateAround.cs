@@ -6,10 +6,17 @@ public class RotateAround : MonoBehaviour
     public float speed = 10f;
     public Vector3 center = Vector3.zero;
 
+    Vector3 pivot;
+
+    void Start()
+    {
+        pivot = transform.position + center;
+    }
+
     void Update()
     {
         transform.RotateAround(
-            transform.position + center,
+            pivot,
             axis,
             speed * Time.deltaTime
         );

@@ -123,9 +123,10 @@ public class ComponentTests : EngineTest
         typeof(CutoutMaskUI).GetField("raycastPassThroughRects", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cutout, new[] { (RectTransform)hole });
         mask.SetActive(true);
         Assert.False(maskImage.raycastTarget);
-        Assert.False(cutout.Raycast(new Vector2(560, 980), null));
+        Assert.True(cutout.Raycast(new Vector2(560, 980), null));
         Assert.False(cutout.Raycast(new Vector2(110, 90), null));
         Assert.True(cutout.Raycast(new Vector2(900, 1500), null));
+        Assert.Same(cutout.materialForRendering, cutout.materialForRendering);
         cutout.enabled = false;
         Assert.True(maskImage.raycastTarget);
     }
@@ -215,6 +216,8 @@ public class ComponentTests : EngineTest
         Engine.Step(1f);
         Assert.True(rot.transform.position == new Vector3(1, -1, 0));
         Assert.Equal(90, rot.transform.eulerAngles.z, 2);
+        Engine.Step(1f);
+        Assert.True(rot.transform.position == new Vector3(2, 0, 0));
     }
 
     [Fact]

@@ -26,8 +26,8 @@ public class MatchTests
         mover.Send(drag);
     }
 
-    /// <summary>Red scores three straight shots while Blue nudges a side puck; the game-over canvas shows on both.</summary>
-    static int PlayToGameOver(GameProcess alice, GameProcess bob)
+    /// <summary>Red scores three straight shots while Blue nudges a side puck; the game-over canvas shows on both (by default once its intro is over).</summary>
+    static int PlayToGameOver(GameProcess alice, GameProcess bob, string shown = "Returning to menu in 1")
     {
         int port = GameProcess.PressPlay(alice, bob).Port;
         for (int goal = 1; goal <= 3; goal++)
@@ -35,8 +35,8 @@ public class MatchTests
             Shoot(alice, bob, RedShot);
             if (goal < 3) Shoot(bob, alice, BlueNudge);
         }
-        alice.Until("Returning to menu in 1");
-        bob.Until("Returning to menu in 1");
+        alice.Until(shown);
+        bob.Until(shown);
         return port;
     }
 
@@ -126,11 +126,16 @@ public class MatchTests
         using var backend = new TestBackend(paid: true);
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
-        int port = PlayToGameOver(alice, bob);
-        bob.Send("click btnRematch");
+        int port = PlayToGameOver(alice, bob, "L10  0-0");
+        bob.Send("click btnRematch");   // during the game-over intro: no countdown follows it
         bob.Until("Waiting for opponent to accept");
         alice.Until("10.0");
         Assert.Contains("betSlider: slider 40 [8..80]", Line(alice, "betSlider"));
+        foreach (var p in new[] { alice, bob })
+        {
+            p.Send("wait 2");
+            Assert.Contains("countdownTxt: text \"\"", Line(p, "countdownTxt"));
+        }
         Assert.EndsWith("btnConfirmBet: button", Line(alice, "btnConfirmBet:"));
         alice.Send("click btnConfirmBet");
         int newPort = PortOf(alice.WaitFor("Connecting to room"));
@@ -159,6 +164,27 @@ public class MatchTests
         alice.Until("1.1");
         Assert.Contains("betSlider: slider 5 [5..10]", Line(alice, "betSlider"));
         alice.Send("click btnCancelBet");
+        foreach (var p in new[] { bob, alice })
+        {
+            p.Until("Rematch declined.");
+            p.Until("Returning to menu in");
+        }
+        Assert.Equal((116, 80), (Rc(backend, 1), Rc(backend, 2)));
+    }
+
+    [Fact]
+    public void RematchTheServicesRefuseIsDeclinedOnBothAndAStakeLimitUnderFiveHolds()
+    {
+        int roomPort = TestPorts.Free();
+        using var backend = new TestBackend(true, "--port-min", $"{roomPort}", "--port-max", $"{roomPort}");   // the one room port stays taken
+        using var alice = GameProcess.Client(backend);
+        using var bob = GameProcess.Client(backend);
+        PlayToGameOver(alice, bob);
+        bob.Send("click btnBetLimit", "slide betLimitSlider 3", "click btnBetLimitAdjustAccept", "click btnRematch");
+        bob.Until("Waiting for opponent to accept");
+        alice.Until("0.3");
+        Assert.Contains("betSlider: slider 3 [3..3]", Line(alice, "betSlider"));
+        alice.Send("click btnConfirmBet");
         foreach (var p in new[] { bob, alice })
         {
             p.Until("Rematch declined.");

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using Backend;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -105,16 +108,32 @@ public class MenuTests : EngineTest
     }
 
     [Fact]
-    public void SignInShowsTheServersErrorForAWrongPassword()
+    public void SignInShowsTheServersErrorOrAGatewaysPageAndWorksAgainOnAReloadedSignInScreen()
     {
         var b = Backend();
         using (var http = new HttpClient())
             http.PostAsync(b.Url + "/auth/register", new StringContent("{\"username\":\"carol\",\"email\":\"c@example.com\",\"password\":\"password1\"}")).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+        var gateway = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        gateway.MapPost("/auth/login", () => Results.Content("<html><body>502 Bad Gateway</body></html>", "text/html", statusCode: 502));
+        gateway.StartAsync().GetAwaiter().GetResult();
+        owned.Add(gateway);
         Start(b);
         SignInReady();
-        Do("type usernameInputLogin carol", "type passwordInputLogin password2", "click btnLogin");
+        LoginManager.AuthBaseUrl = gateway.Urls.First();
+        Do("type usernameInputLogin carol", "type passwordInputLogin password1", "click btnLogin");
+        Until(() => Text("error_txt") == "Request failed");
+        SignInReady();
+        LoginManager.AuthBaseUrl = b.Url;
+        Do("type passwordInputLogin password2", "click btnLogin");
         Until(() => Text("error_txt") == "Invalid username or password");
         Do("type passwordInputLogin password1", "click btnLogin");
+        InMenu("carol");
+        // Signed out, the sign-in scene is loaded again while the first one's manager lives on.
+        typeof(LoginManager).GetMethod("InvalidateStoredSession", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        SceneManager.LoadScene("Intro");
+        Engine.Step();
+        SignInReady();
+        Do("type usernameInputLogin carol", "type passwordInputLogin password1", "click btnLogin");
         InMenu("carol");
     }
 

@@ -51,7 +51,7 @@ public class NetworkTests : EngineTest
     public void PlayerTakesServerColourMovesByClientAxisAndCameraFollows()
     {
         var prefab = Prefab("Player", typeof(NetworkIdentity), typeof(MeshRenderer), typeof(NetworkTransform), typeof(Player));
-        typeof(Player).GetField("movingSpeed", Any).SetValue(prefab.GetComponent<Player>(), 0.05f);
+        typeof(Player).GetField("movingSpeed", Any).SetValue(prefab.GetComponent<Player>(), 3f);
         var camera = new GameObject("Camera", typeof(Camera), typeof(CameraFollower));
         camera.transform.position = new Vector3(0, 0, -10);
         Host(prefab);
@@ -66,6 +66,13 @@ public class NetworkTests : EngineTest
             Assert.True(RunUntil(() => client.transform.position.x > 1f && camera.transform.position.x > 0.5f, 5));
             Assert.True(server.transform.position.x >= client.transform.position.x);
             Assert.Equal(-10f, camera.transform.position.z, 3);
+            // The same second moves the player as far at 30 frames a second as at 120.
+            float x = server.transform.position.x;
+            RunFor(1f, 1f / 30f);
+            float atThirty = server.transform.position.x - x;
+            x = server.transform.position.x;
+            RunFor(1f, 1f / 120f);
+            Assert.InRange(server.transform.position.x - x, atThirty * 0.9f, atThirty * 1.1f);
         }
         finally
         {
@@ -216,18 +223,27 @@ public class NetworkTests : EngineTest
     });
 
     [Fact]
-    public void CrowdPlaysInGameCheersAGoalAndLeavingReturnsToMenuMusic() => PlayMatch(blue =>
+    public void CrowdPlaysInGameCheersEachGoalAndLeavingReturnsToMenuMusic() => PlayMatch(blue =>
     {
         var audio = AudioManager.instance;
         var crowd = new[] { audio.crowdSfxSourceA, audio.crowdSfxSourceB };
-        Assert.True(RunUntil(() => crowd.Any(s => s.isPlaying && s.clip == audio.audioDirectory.crowdAmbientNoise[0])
-            && audio.musicSource.volume == 0, 5));
+        var clips = audio.audioDirectory;
+        bool Playing(AudioClip[] bed) => crowd.Any(s => s.isPlaying && s.clip == bed[0]);
+        Assert.True(RunUntil(() => Playing(clips.crowdAmbientNoise) && audio.musicSource.volume == 0, 5));
+        clips.refereeGoal = new[] { AudioClip.Create("refereeGoal", 6 * 8000, 1, 8000, false) };   // a goal's sequence now lasts 8 s
         DeviceConsole.Execute("drag 0 -1.5 0 -4.5");   // Red's straight full pull scores: the goal sequence cheers
-        Assert.True(RunUntil(() => crowd.Any(s => s.isPlaying && s.clip == audio.audioDirectory.crowdCheering[0]), 8));
-        DeviceConsole.Execute("click btnLeaveGame");
+        Assert.True(RunUntil(() => Playing(clips.crowdCheering), 8));
+        blue.Send("until Your Turn 8", "drag 0 1.5 0 4.5");   // Blue scores while Red's goal is still cheered
+        Assert.True(RunUntil(() => GameManager.instance.blueScore == 1, 10));
+        Assert.True(RunUntil(() => Playing(clips.crowdAmbientNoise) && !Playing(clips.crowdCheering), 15));
+        Assert.True(RunUntil(() => GameManager.instance.SelectedTeam == Team.Red && !GameManager.instance.m_isMoving, 20));
+        DeviceConsole.Execute("drag 0 -1.5 0 -4.5");
+        Assert.True(RunUntil(() => Playing(clips.crowdCheering), 8));
+        DeviceConsole.Execute("click btnLeaveGame");   // while the goal is still cheered
         Assert.True(RunUntil(() => MainMenuManager.instance != null && audio.musicSource.volume > 0.9f, 10));
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
         Assert.True(audio.musicSource.isPlaying && audio.musicSource.clip == audio.audioDirectory.menuMusic);
-        Assert.True(RunUntil(() => crowd.All(s => !s.isPlaying), 3));
+        RunUntil(() => false, 5);
+        Assert.True(crowd.All(s => !s.isPlaying && s.clip == null));
     });
 }
