@@ -40,6 +40,24 @@ public class MatchTests
         return port;
     }
 
+    /// <summary>The loser sets a personal bet limit in coins, then asks for a rematch.</summary>
+    static void AskWithBetLimit(GameProcess loser, int limitCoins)
+    {
+        loser.Send("click btnBetLimit", $"slide betLimitSlider {limitCoins}", "click btnBetLimitAdjustAccept", "click btnRematch");
+        loser.Until("Waiting for opponent to accept");
+    }
+
+    /// <summary>Both see the rematch declined and the countdown back, and neither balance changed.</summary>
+    static void DeclinedOnBothAndNothingCharged(TestBackend backend, GameProcess alice, GameProcess bob)
+    {
+        foreach (var p in new[] { bob, alice })
+        {
+            p.Until("Rematch declined.");
+            p.Until("Returning to menu in");
+        }
+        Assert.Equal((116, 80), (Rc(backend, 1), Rc(backend, 2)));
+    }
+
     [Fact]
     public void GoalScoresResetsTheBallAndPucksAndGivesTheTurnToTheConceder()
     {
@@ -157,19 +175,13 @@ public class MatchTests
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         PlayToGameOver(alice, bob);
-        bob.Send("click btnBetLimit", "slide betLimitSlider 10", "click btnBetLimitAdjustAccept", "click btnRematch");
-        bob.Until("Waiting for opponent to accept");
+        AskWithBetLimit(bob, 10);
         Assert.Contains("txtBetLimitWarning: text \"Max Bet : 2.2 RC\"", Line(bob, "txtBetLimitWarning:"));
         Assert.Contains("countdownTxt: text \"\"", Line(bob, "countdownTxt"));
         alice.Until("1.1");
         Assert.Contains("betSlider: slider 5 [5..10]", Line(alice, "betSlider"));
         alice.Send("click btnCancelBet");
-        foreach (var p in new[] { bob, alice })
-        {
-            p.Until("Rematch declined.");
-            p.Until("Returning to menu in");
-        }
-        Assert.Equal((116, 80), (Rc(backend, 1), Rc(backend, 2)));
+        DeclinedOnBothAndNothingCharged(backend, alice, bob);
     }
 
     [Fact]
@@ -180,16 +192,10 @@ public class MatchTests
         using var alice = GameProcess.Client(backend);
         using var bob = GameProcess.Client(backend);
         PlayToGameOver(alice, bob);
-        bob.Send("click btnBetLimit", "slide betLimitSlider 3", "click btnBetLimitAdjustAccept", "click btnRematch");
-        bob.Until("Waiting for opponent to accept");
+        AskWithBetLimit(bob, 3);
         alice.Until("0.3");
         Assert.Contains("betSlider: slider 3 [3..3]", Line(alice, "betSlider"));
         alice.Send("click btnConfirmBet");
-        foreach (var p in new[] { bob, alice })
-        {
-            p.Until("Rematch declined.");
-            p.Until("Returning to menu in");
-        }
-        Assert.Equal((116, 80), (Rc(backend, 1), Rc(backend, 2)));
+        DeclinedOnBothAndNothingCharged(backend, alice, bob);
     }
 }
