@@ -79,12 +79,12 @@ public class Ball : NetworkBehaviour
         var force = collision.relativeVelocity.magnitude;
         var percToMaxVelocity = 1 - Mathf.Clamp01(rb.linearVelocity.magnitude / maxWallStuckVelocity);
 
-        var num = 0;
-        if (touchingB) num++;
-        if (touchingT) num++;
-        if (touchingL) num++;
-        if (touchingR) num++;
-        percToMaxVelocity *= num;
+        var touchingWallCount = 0;
+        if (touchingB) touchingWallCount++;
+        if (touchingT) touchingWallCount++;
+        if (touchingL) touchingWallCount++;
+        if (touchingR) touchingWallCount++;
+        percToMaxVelocity *= touchingWallCount;
 
         if (touchingR)
             rb.AddForce(Vector2.left * force * wallStuckFixForce * percToMaxVelocity);

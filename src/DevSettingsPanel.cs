@@ -29,30 +29,30 @@ public class DevSettingsPanel : MonoBehaviour
 
     private void Populate()
     {
-        var oi = Instantiate(devOptionItemPrefab, contentParent);
-        oi.Setup("Puck Force", 40, 120, GameManager.instance.puckForce);
-        oi.OnChanged += OnPuckForceChanged;
+        var puckForceItem = Instantiate(devOptionItemPrefab, contentParent);
+        puckForceItem.Setup("Puck Force", 40, 120, GameManager.instance.puckForce);
+        puckForceItem.OnChanged += OnPuckForceChanged;
 
-        var oi2 = Instantiate(devOptionItemPrefab, contentParent);
-        oi2.Setup("Puck Launch Max Length", 1, 10, GameManager.instance.puckDragClampMax);
-        oi2.OnChanged += OnPuckDragClampMaxChanged;
+        var puckDragClampMaxItem = Instantiate(devOptionItemPrefab, contentParent);
+        puckDragClampMaxItem.Setup("Puck Launch Max Length", 1, 10, GameManager.instance.puckDragClampMax);
+        puckDragClampMaxItem.OnChanged += OnPuckDragClampMaxChanged;
 
-        var oi3 = Instantiate(devOptionItemPrefab, contentParent);
-        oi3.Setup("Puck Launch Min Length", 0, 2, GameManager.instance.puckDragMinClamp);
-        oi3.OnChanged += OnPuckDragClampMinChanged;
+        var puckDragClampMinItem = Instantiate(devOptionItemPrefab, contentParent);
+        puckDragClampMinItem.Setup("Puck Launch Min Length", 0, 2, GameManager.instance.puckDragMinClamp);
+        puckDragClampMinItem.OnChanged += OnPuckDragClampMinChanged;
 
 
-        var oi4 = Instantiate(devOptionItemPrefab, contentParent);
-        oi4.Setup("Ball Drag", 0, 10, GameManager.instance.ballMoveTime);
-        oi4.OnChanged += OnBallMoveTimeChanged;
+        var ballMoveTimeItem = Instantiate(devOptionItemPrefab, contentParent);
+        ballMoveTimeItem.Setup("Ball Drag", 0, 10, GameManager.instance.ballMoveTime);
+        ballMoveTimeItem.OnChanged += OnBallMoveTimeChanged;
 
-        var oi5 = Instantiate(devOptionItemPrefab, contentParent);
-        oi5.Setup("Puck Mass", 1, 50, GameManager.instance.puckMass);
-        oi5.OnChanged += OnPuckMassChanged;
+        var puckMassItem = Instantiate(devOptionItemPrefab, contentParent);
+        puckMassItem.Setup("Puck Mass", 1, 50, GameManager.instance.puckMass);
+        puckMassItem.OnChanged += OnPuckMassChanged;
 
-        var oi6 = Instantiate(devOptionItemPrefab, contentParent);
-        oi6.Setup("Puck Drag", 0, 10, GameManager.instance.puckDrag);
-        oi6.OnChanged += OnPuckDragChanged;
+        var puckDragItem = Instantiate(devOptionItemPrefab, contentParent);
+        puckDragItem.Setup("Puck Drag", 0, 10, GameManager.instance.puckDrag);
+        puckDragItem.OnChanged += OnPuckDragChanged;
     }
 
     private void OnPuckForceChanged(float value)

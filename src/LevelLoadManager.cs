@@ -156,7 +156,7 @@ public class LevelLoadManager : MonoBehaviour
         txtRcPrize.text = CoinHelper.FormatString(rc_prize) + " RC";
     }
 
-    public void SetupMatchMade(Team myTeam_, string opponentName, string myName, string myL10, string opponentL10, string rcPrize)
+    public void SetupMatchMade(Team myTeam_, string myName, string opponentName, string myL10, string opponentL10, string rcPrize)
     {
         myTeam = myTeam_;
 
@@ -187,8 +187,8 @@ public class LevelLoadManager : MonoBehaviour
             p2_icon.sprite = redIcon;
         }
 
-        p1_name.text = opponentName;
-        p2_name.text = myName;
+        p1_name.text = myName;
+        p2_name.text = opponentName;
 
         p1_l10.text = myL10;
         p2_l10.text = opponentL10;
@@ -202,16 +202,16 @@ public class LevelLoadManager : MonoBehaviour
 
         LevelLoadManager.myPlayer = myPlayer_;
         LevelLoadManager.opponentPlayer = opponentPlayer_;
-        var p1_name = opponentPlayer_.Name;
-        var p2_name = myPlayer_.Name;
+        var myName = myPlayer_.Name;
+        var opponentName = opponentPlayer_.Name;
 
         var myL10 = $"L10  {myPlayer.l10_wins} -{myPlayer.l10_losses}";
         var opponentL10 = $"L10  {opponentPlayer.l10_wins} -{opponentPlayer.l10_losses}";
 
         SetupMatchMade(
             myTeam_,
-            p2_name,
-            p1_name,
+            myName,
+            opponentName,
             myL10,
             opponentL10,
             rcPrize
