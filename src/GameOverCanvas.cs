@@ -217,7 +217,7 @@ public class GameOverCanvas : MonoBehaviour
         else
         {
             betSlider.minValue = Mathf.Clamp(maxStake / 10f, Mathf.Min(5f, maxStake), 10000f);
-            betSlider.value = Mathf.Clamp((float)(maxStake / 2), betSlider.minValue, maxStake);
+            betSlider.value = Mathf.Clamp(maxStake / 2, betSlider.minValue, maxStake);
         }
 
         OnBetSliderValueChanged(betSlider.value);
@@ -358,15 +358,15 @@ public class GameOverCanvas : MonoBehaviour
     }
 
     /// <summary>
-    /// val = true  → rematch is pending; countdown stops and leave is disabled
-    /// val = false → no rematch; the return-to-menu countdown starts again
+    /// pending = true  → rematch is pending; countdown stops and leave is disabled
+    /// pending = false → no rematch; the return-to-menu countdown starts again
     /// </summary>
-    void SetRematchPendingState(bool val)
+    void SetRematchPendingState(bool pending)
     {
         btnRematch.interactable = false;
-        btnLeave.interactable = !val;
+        btnLeave.interactable = !pending;
 
-        if (val)
+        if (pending)
         {
             rematchAsked = true;
             if (countdownCoroutine != null)
@@ -788,7 +788,7 @@ public class GameOverCanvas : MonoBehaviour
 
             if (req.responseCode != 200)
             {
-                Logger.Log($"Player RC fetch HTTP {(int)req.responseCode}: {req.error} {url}");
+                Logger.Log($"Player RC fetch HTTP {req.responseCode}: {req.error} {url}");
                 yield break;
             }
 
