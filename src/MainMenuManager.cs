@@ -13,7 +13,7 @@ public class MainMenuManager : MonoBehaviour
  private const int WithdrawalFeeCc = 500;
  private const int MinimumWithdrawalRcCoins = 80;
  private const int FallbackEntryFeeCoins = 21;
- private int _matchEntryFeeCoins = 21; // conservative fallback; overridden by /settings when ready
+ private int _matchEntryFeeCoins = FallbackEntryFeeCoins; // conservative fallback; overridden by /settings when ready
 
  [Header("Stats")]
  [SerializeField] private GameObject statsPanel;
@@ -84,9 +84,9 @@ public class MainMenuManager : MonoBehaviour
  }
  });
 
- btnBuyUsd5.onClick.AddListener(() => OnBuy("usd_5"));
- btnBuyUsd20.onClick.AddListener(() => OnBuy("usd_20"));
- btnBuyUsd50.onClick.AddListener(() => OnBuy("usd_50"));
+ btnBuyUsd5.onClick.AddListener(() => OnBuy(RcPack.Usd5));
+ btnBuyUsd20.onClick.AddListener(() => OnBuy(RcPack.Usd20));
+ btnBuyUsd50.onClick.AddListener(() => OnBuy(RcPack.Usd50));
 
  if (inputCryptoAddress != null)
  {
@@ -242,13 +242,13 @@ public class MainMenuManager : MonoBehaviour
  UpdateWithdrawalStatus(user);
  }
 
- // Allow RoundLoadManager to finish its loading screen and then apply settings.
+ // Allow LevelLoadManager to finish its loading screen and then apply settings.
  public IEnumerator FinishLoadingScreenAndApplySettings()
  {
  yield return CoReadyMatchmakerSettingsThenApply();
  }
 
- // Without RoundLoadManager (e.g. normal scene load to MainMenu), still fetch Cupid /settings.
+ // Without LevelLoadManager (e.g. normal scene load to MainMenu), still fetch Cupid /settings.
  private IEnumerator CoBootstrapSettingsWithoutLoader()
  {
  yield return null;
