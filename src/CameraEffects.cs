@@ -1,9 +1,5 @@
-using System.Numerics;
 using UnityEngine;
 using DG.Tweening;
-using Quaternion = UnityEngine.Quaternion;
-using Vector3 = UnityEngine.Vector3;
-using Vector2 = UnityEngine.Vector2;
 
 [RequireComponent(typeof(Camera))]
 public class CameraEffects : MonoBehaviour
@@ -50,13 +46,13 @@ public class CameraEffects : MonoBehaviour
         if (isUpsideDown)
         {
             transform.rotation = Quaternion.Euler(0, 0, 180);
-            transform.position = new UnityEngine.Vector3(transform.position.x, Mathf.Abs(transform.position.y),
+            transform.position = new Vector3(transform.position.x, Mathf.Abs(transform.position.y),
                 transform.position.z);
         }
         else
         {
             transform.rotation = Quaternion.Euler(0, 0, 0);
-            transform.position = new UnityEngine.Vector3(transform.position.x, -Mathf.Abs(transform.position.y),
+            transform.position = new Vector3(transform.position.x, -Mathf.Abs(transform.position.y),
                 transform.position.z);
         }
     }

@@ -23,7 +23,7 @@ public class CanvasGroupUtils : MonoBehaviour
         {
             foreach(var g in graphics)
             {
-                g.color = new Color(overrideColor.r, overrideColor.g, overrideColor.b, overrideColor.a);
+                g.color = overrideColor;
             }
         }
     }
